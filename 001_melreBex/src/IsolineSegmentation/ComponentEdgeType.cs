@@ -1,0 +1,10 @@
+namespace IsolineSegmentation
+{
+    public enum ComponentEdgeType
+    {
+        Symmetry,
+        Underneath,
+        Upon,
+        Contact
+    }
+}

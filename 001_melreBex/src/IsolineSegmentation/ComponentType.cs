@@ -1,0 +1,8 @@
+namespace IsolineSegmentation
+{
+    public enum ComponentType
+    {
+        Meta,
+        Sub
+    }
+}

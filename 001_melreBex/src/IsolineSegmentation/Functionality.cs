@@ -1,0 +1,10 @@
+namespace IsolineSegmentation
+{
+    public enum Functionality
+    {
+        supportive,
+        contacting,
+        anti_supportive,
+        none
+    }
+}

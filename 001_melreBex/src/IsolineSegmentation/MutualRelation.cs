@@ -1,0 +1,15 @@
+namespace IsolineSegmentation
+{
+    public enum MutualRelation
+    {
+        PARALLEL,
+        COPLANAR,
+        CONTAINER,
+        ONOBJECT,
+        REPETITION,
+        SYMMETRY,
+        JOINT,
+        HEIGHTPRESERVE,
+        NONE//none of those
+    }
+}

@@ -1,0 +1,10 @@
+namespace IsolineSegmentation
+{
+    public enum ProxyConstrutionMode
+    {
+        AXISALIGNED,
+        SPECIFYHEIGHT,
+        OTHERS,
+        NONE
+    }
+}

@@ -1,0 +1,11 @@
+namespace IsolineSegmentation
+{
+    public enum ProxyType
+    {
+        BOX,
+        QUAD,
+        POLY,
+        CYLINDER,
+        CONE
+    }
+}

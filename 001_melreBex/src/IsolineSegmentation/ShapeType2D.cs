@@ -1,0 +1,11 @@
+namespace IsolineSegmentation
+{
+    public enum ShapeType2D
+    {
+        TRIANGLE,
+        QUAD,
+        POLYGON,
+        CIRCLLE,
+        NONE
+    }
+}

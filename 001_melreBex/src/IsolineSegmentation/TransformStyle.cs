@@ -1,0 +1,10 @@
+namespace IsolineSegmentation
+{
+    public enum TransformStyle
+	{
+		Translation,
+		Rotation,
+		Scaling,
+		None
+	}
+}

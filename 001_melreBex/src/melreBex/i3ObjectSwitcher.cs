@@ -1,0 +1,38 @@
+/*
+ * Copies an editor's selected proxies, as clones, to a shared clipboard and pastes them into a
+ * different editor.
+ */
+using System.Collections.Generic;
+using MyGeometry;
+namespace melreBex
+{
+    public class i3ObjectSwitcher
+    {
+        private ImageManipulator copyfrom;
+        public List<PolyProxy> clipborad;
+
+        public i3ObjectSwitcher()
+        {
+        }
+
+        public void CopyFrom(ImageManipulator imgeditor)
+        {
+            var tmp = new List<PolyProxy>();
+            foreach(var proxy in imgeditor.selectedproxies) {
+                var proxy2 = proxy.Clone() as PolyProxy;
+                tmp.Add(proxy2);
+            }        
+            clipborad = tmp;
+            copyfrom = imgeditor;
+        }
+
+        public void PasteTo(ImageManipulator imgeditor, Vector2d mousepos)
+        {
+            // Pasting into the editor last copied from does nothing.
+            if(imgeditor != copyfrom)
+            {
+                imgeditor.Paste(clipborad, mousepos);
+            }
+        }
+    }
+}

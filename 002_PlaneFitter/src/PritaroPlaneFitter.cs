@@ -1,0 +1,50 @@
+/*
+ * Hands caller-owned point and plane buffers straight to Module1.getBestFitPlane, choosing only
+ * the per-point byte size by precision.
+ */
+using System;
+
+namespace PlaneFitter
+{
+	public class PritaroPlaneFitter : IDisposable
+	{
+		public PritaroPlaneFitter()
+		{
+			
+		}
+		private void ReleaseResources()
+		{
+		}
+
+        unsafe public void 
+		GetFittingPlane(float *points, int n, float *plane)
+		{
+			// The third argument is one point's byte size, three floats: 3 × 4 = 12.
+			Module1.getBestFitPlane((uint) n, (void*) points,
+    			(uint) sizeof(float)*3, 0,
+    			0, (void*) plane);
+		}
+
+        unsafe public void GetFittingPlane(double *points, int n, double *plane)
+		{
+			// Same call with doubles, so one point spans 3 × 8 = 24 bytes.
+			Module1.getBestFitPlane((uint) n, (void*) points,
+    			(uint) (sizeof(double)*3), 0,
+    			0, (void*) plane);
+		}
+
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool n)
+		{
+			if (n)
+			{
+				this.ReleaseResources();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
