@@ -50,5 +50,32 @@ namespace melreBex.Tests
 			vp.HomogenousNormalize();
 			Assert.True(double.IsPositiveInfinity(vp.x) && double.IsNegativeInfinity(vp.y));
 		}
+
+		[Fact]
+		public void TrackballDragRotatesUntilEnd()
+		{
+			Trackball ball = new Trackball(200, 200);
+			Vector3d eye = new Vector3d(0, 0, 1);
+			Near(Apply(ball.GetMatrix(), eye), eye);
+			// from the centre half way to the right edge: the front of the sphere turns to the right
+			ball.Click(new Vector2d(100, 100), Trackball.MotionType.Rotation);
+			ball.Drag(new Vector2d(150, 100));
+			Near(Apply(ball.GetMatrix(), eye), new Vector3d(0.5, 0, Math.Sqrt(0.75)));
+			ball.End();
+			Near(Apply(ball.GetMatrix(), eye), eye);
+		}
+
+		[Fact]
+		public void CoordinateFrameLocalAndSpaceRoundTrip()
+		{
+			Matrix4d R = Matrix4d.RotationMatrix(new Vector3d(1, 1, 0), 0.7);
+			Vector3d o = new Vector3d(1, 2, 3);
+			CoordinateFrame frame = new CoordinateFrame(o, Apply(R, new Vector3d(1, 0, 0)), Apply(R, new Vector3d(0, 1, 0)), Apply(R, new Vector3d(0, 0, 1)));
+			Vector3d p = frame.PointAtCoord(new Vector2d(2, -3));
+			Near(frame.GetPointLocalCoord(p), new Vector3d(2, -3, 0));
+			Vector3d q = new Vector3d(-4, 5, 0.5);
+			Near(frame.GetPointSpaceCoord(frame.GetPointLocalCoord(q)), q);
+			Near(frame.R_inv * frame.GetPointLocalCoord(q) + o, q);
+		}
 	}
 }

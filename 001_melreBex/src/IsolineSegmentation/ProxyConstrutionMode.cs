@@ -1,10 +1,11 @@
-namespace IsolineSegmentation
+namespace melreBex
 {
     public enum ProxyConstrutionMode
     {
         AXISALIGNED,
         SPECIFYHEIGHT,
         OTHERS,
-        NONE
+        NONE,
+        UNKNOWN
     }
 }

@@ -1,4 +1,4 @@
-namespace IsolineSegmentation
+namespace melreBex
 {
     public enum ProxyType
     {
@@ -6,6 +6,8 @@ namespace IsolineSegmentation
         QUAD,
         POLY,
         CYLINDER,
-        CONE
+        CONE,
+        JOINTBOX,
+        polyhedron
     }
 }

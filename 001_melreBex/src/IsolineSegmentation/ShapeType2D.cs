@@ -1,4 +1,4 @@
-namespace IsolineSegmentation
+namespace melreBex
 {
     public enum ShapeType2D
     {

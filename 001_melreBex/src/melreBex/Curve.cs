@@ -14,6 +14,24 @@ using MyGeometry;
 
 namespace melreBex
 {
+    public abstract class Curve
+    {
+        public CurveStyle type;
+        public bool isClosed = false;
+        public List<CurvePoint> curvePoints;
+        public List<CurvePoint> controlPoints;
+        /// <summary>
+        /// the handle being dragged, -1 for none; selectedControlPointPos is where it was when the
+        /// drag began
+        /// </summary>
+        public int selectedControlPointIndex = -1;
+        public Vector2d selectedControlPointPos;
+
+        public abstract void GetCurvePoints();
+
+        public abstract void Update(Vector2d displacement);
+    }
+
     public class Circle : Curve
     {
         public double radius;

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Emgu.CV;
-using MyMath;
 using MyGeometry;
 using iGraphCut;
-using MyCholmodSolver32;
-using ImageViewer;
-using ImageTools;
-using alglib;
-using ShapeOperation;
 using Tao.OpenGl;
 namespace melreBex
 {

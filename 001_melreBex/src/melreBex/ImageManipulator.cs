@@ -10,11 +10,6 @@ using Emgu.CV.CvEnum;
 
 using MyGeometry;
 
-using RoomConfigReaderWriter;
-using LayeringHelper;
-using LayeredAlphaMatting;
-using GlobalMatting;
-using GTextureManager;
 
 namespace melreBex
 {

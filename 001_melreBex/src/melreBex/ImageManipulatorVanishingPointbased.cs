@@ -15,9 +15,6 @@ using Emgu.CV.Util;
 
 using MyGeometry;
 
-using PointCompare;
-using melreBex.graphcut;
-using SliceusingsMesh;
 
 
 namespace melreBex

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using System.Drawing;
 using MyGeometry;
-using MeshView;
+using static melreBex.ImageView;
 using System.ComponentModel;
 
 using System.Windows.Forms;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using MyGeometry;
-using igraph;
 
 using Tao.OpenGl;
 

@@ -1,0 +1,11 @@
+namespace melreBex
+{
+    public enum CurveStyle
+    {
+        circle,
+        ellipse,
+        rectangle,
+        polyline,
+        cubicspline
+    }
+}
