@@ -345,6 +345,7 @@ namespace melreBex
 
         public void OutputText(string s, bool newLine)
         {
+            this.textBoxOutputText.AppendText(newLine ? s + Environment.NewLine : s);
         }
 
         public void DisplayData(double[] data1, double[] data2, int index)

@@ -151,6 +151,124 @@ namespace melreBex
         private Emgu.CV.UI.ImageViewer stepwiseviewer = new Emgu.CV.UI.ImageViewer();
         #endregion
 
+        #region image
+        /// <summary>
+        /// the photo, its size, and the full path of it without extension
+        /// </summary>
+        private Image<Bgr, byte> image;
+        private int imgwidth;
+        private int imgheight;
+        public string imagename;
+        public byte TabIndex;
+        public ImageView parentview;
+
+        /// <summary>
+        /// the photo padded by one pixel on each side, for bilinear sampling
+        /// </summary>
+        private Image<Bgr, byte> extendimage;
+        private Image<Bgr, byte> resultimage;
+        private Image<Bgr, byte> imlayer;
+        private Image<Bgr, byte> imgboundry;
+        private Vector2d[,] bbmimage;
+        private Emgu.CV.UI.ImageViewer imageview;
+
+        /// <summary>
+        /// per pixel texture label, 0 unassigned
+        /// </summary>
+        private int[,] imagelabel;
+        private int[,] newlabelmap;
+        private int[,] polylabelmap;
+        private int[,] segmap;
+        private int[,] initialsegmap;
+        private LineSegment[] imglines;
+        private List<int>[] imglineclusters;
+        private List<LineSegment>[] vanishinglinesclusters;
+        private bool debugshow = false;
+        private System.Drawing.Color[] colorMall;
+        public float CalibratingNodeSize { set; get; }
+        #endregion
+
+        #region camera and room
+        private double[] glprojectionmatrix;
+        private double[] glmodelviewmatrix;
+        private MyGeometry.Matrix4d roomtrans;
+        private MyGeometry.Matrix4d roomtrans_inv;
+        private RoomLayout roomlayout;
+        private RoomLayout suggestedroomlayout;
+        private CameraCalibrator cameracalibrator;
+        private GeomCamCalibrator geocalibrator;
+        private bool finalized;
+        private bool has3dobjects;
+        private bool usegltexturemapping;
+        private bool textbinded;
+
+        /// <summary>
+        /// vanishing points in the order x, y, z, and the image position of the world origin
+        /// </summary>
+        private Vector2d[] vp2d;
+        private Vector2d[] prevvp2d;
+        private Vector2d origin;
+        private Options opt;
+        #endregion
+
+        #region selection and editing
+        private PolyProxy selectedproxy;
+        private Polygon selectedpolyface;
+        private LineSegment selectedlinesegment;
+        private Metaphor selectedmetaphor;
+        private BendingMetaphor selectedbendingmetaphor;
+        private RigidTransMetaphor rigidmetaphor;
+        private Hull selectedhull;
+        private Shape2D selectedshape;
+        private Point2 selectedroomcorner;
+        private Point2 selectedpoint;
+        private Point2 selectionstartpoint;
+        private Point2 selectionendpoint;
+        private Point2 calibratingpoint;
+        private Point2 suggestingpoint;
+        private Point2 polygonsuggestingpoint;
+        private Point2 polygonsuggestingpoint2;
+        private PolyProxy previoushandle;
+        private RepContainer bigbox;
+        private NonLocalEditor editor;
+        private Vector3d draggingpos;
+        private Vector3d objavgsize;
+        private bool disablepropatation = false;
+
+        /// <summary>
+        /// debug balls, drawn in 3d
+        /// </summary>
+        public static List<Vector3d> userballs = new List<Vector3d>();
+        #endregion
+
+        #region sketching
+        public Shape2D currsketchshape;
+        private LineSegment usersketchingsegment;
+        private List<LineSegment> userdefinedlines;
+        private List<bool> usingsuggestions;
+        private List<Polygon> userquadslices;
+        private Polygon currquadslice;
+        private List<Vector2d> screenStroke;
+        private List<Vector2d> arrangeStroke;
+        private List<Polygon> hexagons;
+        #endregion
+
+        #region segmentation and box decomposition
+        private List<Point2[]> objectconvexhulls;
+        private List<List<LineSegment>> objectimglines;
+        private List<List<Vector2d>> segments;
+        private RegionGraph regiongraph;
+        private List<BoxNode> nodes;
+        private List<BoxNode> finalnodes;
+        private PolyProxy oldbox;
+        private List<Shape2D> voidregions;
+        private int[,] labels;
+        private int[,][] labelpolygons;
+        private bool[] polygonexist;
+        private int startx;
+        private int starty;
+        #endregion
+
         /// <summary>
         /// indicating whether to render layer image
         /// </summary>

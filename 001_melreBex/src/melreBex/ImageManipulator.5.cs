@@ -962,7 +962,7 @@ L:
                     currsketchshape = new Quad();
                     break;
                 case ShapeType2D.POLYGON:
-                    currsketchshape = new MyGeometry.Polygon();
+                    currsketchshape = new Polygon();
                     break;
             }
 

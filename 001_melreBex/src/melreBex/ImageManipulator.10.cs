@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Emgu.CV;
+using Emgu.CV.Structure;
+using MyGeometry;
+using Tao.OpenGl;
+
+// SKELETON: edit handles and deformations (issue 9)
+namespace melreBex
+{
+    public partial class ImageManipulator
+    {
+        public void CreateProxyEditMetaphors() { throw new NotImplementedException(); }
+        public void CreateProxyEditMetaphors(PolyProxy proxy) { throw new NotImplementedException(); }
+        public void SelectTranslateMetaphor(Vector2d mousepos) { throw new NotImplementedException(); }
+        public void SelectMetaphorTranslatePoint(Vector2d mousedownpos, Vector2d mousepos) { throw new NotImplementedException(); }
+        public void SelectMetaphorStartingPoint(Vector2d mousepos) { throw new NotImplementedException(); }
+        public void SelectMetaphorEndingPoint(Vector2d mousepos) { throw new NotImplementedException(); }
+        public void InitialDragging(Vector2d mousepos) { throw new NotImplementedException(); }
+        public void DeformSelectedProxy(Matrix4d T, TransformStyle style) { throw new NotImplementedException(); }
+        public void DeformSelectedProxy(Matrix4d T, TransformStyle style, int mode) { throw new NotImplementedException(); }
+        public void DeformProxy(PolyProxy proxy, Matrix4d T) { throw new NotImplementedException(); }
+        public void DeformProxy(PolyProxy proxy, Matrix4d T, Vector3d center) { throw new NotImplementedException(); }
+        public void DeformPolygon(Polygon plg, Matrix4d T) { throw new NotImplementedException(); }
+        public void DeformSelectedLineSegment(Matrix4d T) { throw new NotImplementedException(); }
+        public void DoTxtureMapping() { throw new NotImplementedException(); }
+        public static void TruelyDeformProxy(PolyProxy proxy, Matrix4d T, Vector3d center, int mode) { throw new NotImplementedException(); }
+        public static Vector3d GetMirrorSymmetryPoint(Vector3d pos, Vector3d axis, Vector3d center) { throw new NotImplementedException(); }
+        public static Vector3d GetMirrorSymmetryVector(Vector3d v, Vector3d axis) { throw new NotImplementedException(); }
+        public static PolyProxy CopyBox(PolyProxy proxy, Vector3d dir, int mode) { throw new NotImplementedException(); }
+    }
+}
