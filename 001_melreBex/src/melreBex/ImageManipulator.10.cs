@@ -8,13 +8,35 @@ using Emgu.CV.Structure;
 using MyGeometry;
 using Tao.OpenGl;
 
-// SKELETON: edit handles and deformations (issue 9)
 namespace melreBex
 {
     public partial class ImageManipulator
     {
-        public void CreateProxyEditMetaphors() { throw new NotImplementedException(); }
-        public void CreateProxyEditMetaphors(PolyProxy proxy) { throw new NotImplementedException(); }
+        /// <summary>
+        /// rebuild the edit handles of all proxies
+        /// </summary>
+        public void CreateProxyEditMetaphors()
+        {
+            foreach (PolyProxy proxy in polyproxies)
+                CreateProxyEditMetaphors(proxy);
+        }
+
+        /// <summary>
+        /// rebuild the edit handles of a proxy: an arrow along the normal of each face, index-aligned with
+        /// its polygons, and a ring of RotationSlices points around it, ballsize outside its farthest point
+        /// </summary>
+        public void CreateProxyEditMetaphors(PolyProxy proxy)
+        {
+            double radius = 0;
+            foreach (Point3 p in proxy.points3)
+                radius = Math.Max(radius, (p.pos - proxy.center.pos).Length());
+
+            proxy.transmetaphors.Clear();
+            foreach (Polygon plg in proxy.polygons)
+                proxy.transmetaphors.Add(new TranslationMetaphor(plg.center.pos, plg.normal, radius / 2));
+
+            proxy.rotationmetaphor = new RotationMetaphor(proxy.center.pos, proxy.polygons[0].normal, radius + ballsize, RotationSlices);
+        }
         public void SelectTranslateMetaphor(Vector2d mousepos) { throw new NotImplementedException(); }
         public void SelectMetaphorTranslatePoint(Vector2d mousedownpos, Vector2d mousepos) { throw new NotImplementedException(); }
         public void SelectMetaphorStartingPoint(Vector2d mousepos) { throw new NotImplementedException(); }
