@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Emgu.CV;
+using Emgu.CV.Structure;
 using MyGeometry;
 using Xunit;
 
@@ -15,6 +19,92 @@ namespace melreBex.Tests
 		{
 			Vector4d v = m * new Vector4d(p.x, p.y, p.z, 1);
 			return new Vector3d(v.x, v.y, v.z) / v.w;
+		}
+
+		static object Call(string name, Type[] types, params object[] args)
+		{
+			MethodInfo m = typeof(ImageManipulator).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, types, null);
+			return m.Invoke(new ImageManipulator(), args);
+		}
+
+		[Fact]
+		public void SegmentDistanceStopsAtTheEndsAndPickingFindsTheNearestEdge()
+		{
+			Vector2d u = new Vector2d(0, 0), v = new Vector2d(4, 0);
+			double t;
+			Assert.Equal(2, ImageManipulator.Distance2LineSegment(new Vector2d(1, 2), u, v, out t), 9);
+			Assert.Equal(0.25, t, 9);
+			// beyond the end: the distance is to v, the line's is not, and t runs on past 1
+			Assert.Equal(5, ImageManipulator.Distance2LineSegment(new Vector2d(7, 4), u, v), 9);
+			Assert.Equal(4, ImageManipulator.Distance2Line(new Vector2d(7, 4), u, v), 9);
+			ImageManipulator.Distance2LineSegment(new Vector2d(7, 4), u, v, out t);
+			Assert.Equal(1.75, t, 9);
+			// before the start in 3D, and a segment of no length
+			Assert.Equal(Math.Sqrt(2), ImageManipulator.Distance2LineSegment(new Vector3d(1, 0, -1), new Vector3d(0, 0, 0), new Vector3d(0, 0, 2), out t), 9);
+			Assert.Equal(-0.5, t, 9);
+			Assert.Equal(5, ImageManipulator.Distance2LineSegment(new Vector2d(3, 4), u, u), 9);
+
+			// the edge of a square nearest a point outside it, and where along it
+			Vector2d[] square = { new Vector2d(0, 0), new Vector2d(10, 0), new Vector2d(10, 10), new Vector2d(0, 10) };
+			int seg;
+			double lambda;
+			Assert.Equal(2, Shape2D.Point2PolyBoundaryDist(new Vector2d(12, 3), square, out seg, out lambda), 9);
+			Assert.Equal(1, seg);
+			Assert.Equal(0.3, lambda, 9);
+		}
+
+		[Fact]
+		public void LinesMeetBeyondTheirSegmentsAndParallelsGiveZero()
+		{
+			Vector2d p = ImageManipulator.GetIntersectPoint(new Vector2d(0, 0), new Vector2d(1, 1), new Vector2d(4, 0), new Vector2d(3, 1));
+			Assert.Equal(0, (p - new Vector2d(2, 2)).Length(), 9);
+			LineSegment l1 = new LineSegment(new Point2(new Vector2d(0, 0)), new Point2(new Vector2d(1, 1)));
+			LineSegment l2 = new LineSegment(new Point2(new Vector2d(4, 0)), new Point2(new Vector2d(3, 1)));
+			Assert.Equal(p, ImageManipulator.FindLinesIntersectPoint(l1, l2));
+			Assert.Equal(Vector2d.Zero, ImageManipulator.GetIntersectPoint(new Vector2d(0, 1), new Vector2d(1, 2), new Vector2d(5, 0), new Vector2d(7, 2)));
+		}
+
+		[Fact]
+		public void VanishingIndexIsThePointASegmentRunsTo()
+		{
+			Vector2d[] vps = { new Vector2d(-1000, 0), new Vector2d(1000, 100), new Vector2d(0, 1e6) };
+			Type[] types = { typeof(Vector2d), typeof(Vector2d), typeof(Vector2d[]), typeof(int).MakeByRefType(), typeof(double).MakeByRefType() };
+			object[] args = { new Vector2d(0, 0), new Vector2d(100, 10), vps, null, null };
+			Call("FindVanishingIndex", types, args);
+			Assert.Equal(1, args[3]);
+			Assert.Equal(0, (double)args[4], 9);
+			// either way round; a vertical segment runs to the third
+			Type[] types3 = { typeof(Vector2d), typeof(Vector2d), typeof(Vector2d[]) };
+			Assert.Equal(1, Call("FindVanishingIndex", types3, new Vector2d(100, 10), new Vector2d(0, 0), vps));
+			Assert.Equal(2, Call("FindVanishingIndex", types3, new Vector2d(5, 300), new Vector2d(6, 0), vps));
+			// a segment 30 degrees off is 1 - cos 30 away
+			args = new object[] { new Vector2d(0, 0), new Vector2d(Math.Sqrt(3), 1), new Vector2d[] { new Vector2d(1000, 0) }, null, null };
+			Call("FindVanishingIndex", types, args);
+			Assert.Equal(1 - Math.Sqrt(3) / 2, (double)args[4], 3);
+		}
+
+		[Fact]
+		public void EnclosingQuadAndBilinearSamplingOfTheExtendedPhoto()
+		{
+			List<Point2> points = new List<Point2> { new Point2(new Vector2d(3, -1)), new Point2(new Vector2d(0, 2)), new Point2(new Vector2d(5, 1)) };
+			Quad q = (Quad)Call("GetPointsEnclosingQuad", new[] { typeof(List<Point2>) }, points);
+			Assert.Equal(new Vector2d(0, -1), q.points[0].pos);
+			Assert.Equal(new Vector2d(5, 2), q.points[2].pos);
+
+			Image<Bgr, byte> photo = new Image<Bgr, byte>(2, 2);
+			photo[0, 0] = new Bgr(0, 0, 0);
+			photo[0, 1] = new Bgr(100, 0, 0);
+			photo[1, 0] = new Bgr(0, 200, 0);
+			photo[1, 1] = new Bgr(100, 200, 40);
+			Image<Bgr, byte> extended = (Image<Bgr, byte>)Call("ExtendImage", new[] { typeof(Image<Bgr, byte>) }, photo);
+			Type[] types = { typeof(double), typeof(double), typeof(Image<Bgr, byte>) };
+			Assert.Equal(new Bgr(100, 0, 0), Call("InterpolatePixelVectorBilinear", types, 1.0, 0.0, extended));
+			Bgr c = (Bgr)Call("InterpolatePixelVectorBilinear", types, 0.25, 0.5, extended);
+			Assert.Equal(25, c.Blue, 9);
+			Assert.Equal(100, c.Green, 9);
+			Assert.Equal(5, c.Red, 9);
+			// past the last pixel the border repeats it
+			Assert.Equal(new Bgr(100, 200, 40), Call("InterpolatePixelVectorBilinear", types, 1.5, 1.5, extended));
 		}
 
 		[Fact]
