@@ -104,6 +104,19 @@ namespace melreBex.Tests
 		}
 
 		/// <summary>
+		/// Holds (or lets go of) Keys.ShiftKey or Keys.ControlKey as Control.ModifierKeys sees it: under
+		/// Mono on X that is the key state table of XplatUIX11's keyboard, which X key events set.
+		/// </summary>
+		public static void Modifier(Keys key, bool down)
+		{
+			Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+			object keyboard = x11.GetField("Keyboard", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			byte[] table = (byte[])keyboard.GetType()
+				.GetField("key_state_table", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+			table[(int)key] = down ? (byte)0x80 : (byte)0;
+		}
+
+		/// <summary>
 		/// Clicks a toolbar button or menu item of the form by its field name.
 		/// </summary>
 		public static void Click(FormMain form, string name)

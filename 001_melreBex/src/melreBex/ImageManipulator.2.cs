@@ -236,6 +236,11 @@ namespace melreBex
         private bool disablepropatation = false;
 
         /// <summary>
+        /// the hover selection is kept while the mouse moves away
+        /// </summary>
+        private bool selectionfixed = false;
+
+        /// <summary>
         /// debug balls, drawn in 3d
         /// </summary>
         public static List<Vector3d> userballs = new List<Vector3d>();
