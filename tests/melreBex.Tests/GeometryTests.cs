@@ -108,6 +108,47 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void JointFitRotationAndBoxParametersRecoverAScene()
+		{
+			// right-handed: Rz(a) Ry(b) Rx(c), each a quarter turn about its own axis
+			Matrix3d R = ImageManipulator.Angles2RotationRhs(0.3, -0.4, 1.1);
+			Assert.Equal(1, R.Det(), 9);
+			Assert.Equal(0, (R.Transpose() * R * new Vector3d(1, 2, 3) - new Vector3d(1, 2, 3)).Length(), 9);
+			Near(ImageManipulator.Angles2RotationRhs(Math.PI / 2, 0, 0) * new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
+			Near(ImageManipulator.Angles2RotationRhs(0, Math.PI / 2, 0) * new Vector3d(0, 0, 1), new Vector3d(1, 0, 0));
+			Near(ImageManipulator.Angles2RotationRhs(0, 0, Math.PI / 2) * new Vector3d(0, 1, 0), new Vector3d(0, 0, 1));
+			// a box (angle about z, sizes x y z, ground x y) sizes, turns, then moves
+			Near(Apply(ImageManipulator.GetBoxParameterMat(new double[] { Math.PI / 2, 2, 3, 4, 5, 6 }), new Vector3d(1, 1, 1)), new Vector3d(2, 8, 4));
+
+			// the optimizer finds the camera and the boxes of a scene back from a disturbed start
+			double[] truth = { 600, 320, 240, 0.2, 0.1, -1.9, -0.5, 0.5, 8, 1.5, 0.8, 0.3, 1, 0.6, 0.7, 2, -1 };
+			List<List<Vector3d>> cubes = new List<List<Vector3d>>();
+			List<List<Vector2d>> images = new List<List<Vector2d>>();
+			for (int k = 0; k < 2; k++)
+			{
+				Matrix4d box = ImageManipulator.GetBoxParameterMat(k == 0 ? new double[] { 0, truth[9], truth[10], 1, 0, 0 } :
+					new double[] { truth[11], truth[12], truth[13], truth[14], truth[15], truth[16] });
+				cubes.Add(new List<Vector3d>());
+				images.Add(new List<Vector2d>());
+				for (int i = 0; i < 8; i++)
+				{
+					Vector3d p = new Vector3d(i & 1, (i >> 1) & 1, i >> 2);
+					Vector3d c = ImageManipulator.Angles2RotationRhs(truth[3], truth[4], truth[5]) * Apply(box, p) + new Vector3d(truth[6], truth[7], truth[8]);
+					cubes[k].Add(p);
+					images[k].Add(new Vector2d(600 * c.x / c.z + 320, 600 * c.y / c.z + 240));
+				}
+			}
+			double[] start = (double[])truth.Clone();
+			for (int i = 0; i < start.Length; i++)
+				start[i] += i < 3 ? 10 : 0.05;
+			FittingJointOptimizer optimizer = new FittingJointOptimizer();
+			optimizer.Init(start, cubes, images, new List<Pair<int, int>>(), 1, true);
+			double[] x = optimizer.LMOptimize_Joint(0);
+			for (int i = 0; i < truth.Length; i++)
+				Assert.Equal(truth[i], x[i], 4);
+		}
+
+		[Fact]
 		public void RotationInverseAndAxisAngleRoundTrip()
 		{
 			Vector3d axis = new Vector3d(1, 2, 2).Normalize();
