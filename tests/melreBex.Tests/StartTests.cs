@@ -22,5 +22,23 @@ namespace melreBex.Tests
 				form.Close();
 			}
 		}
+
+		[Fact]
+		public void OpenedPhotoIsDrawnInANewTab()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(false));
+				TabControl tabs = (TabControl)form.Controls.Find("tabControlMain", true)[0];
+				Assert.Equal(1, tabs.TabPages.Count);
+				Assert.Same(img, tabs.SelectedTab.Tag);
+				Assert.Equal(ProgramDriver.PhotoColor.ToArgb(), ProgramDriver.Pixel(form.GetimageView(), 300, 200).ToArgb());
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
 	}
 }
