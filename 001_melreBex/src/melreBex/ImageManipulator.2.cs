@@ -462,6 +462,7 @@ namespace melreBex
 
         private void Insert(List<PolyProxy> objs, Vector3d pos)
         {
+            GetEnvironmentObjAvgSize();
             Vector3d[] bounding = GetBoundingBoxCenterAndScale(objs);
             Vector3d curscale = bounding[1];
             Vector3d scratio = new Vector3d(objavgsize.x / curscale.x, objavgsize.y / curscale.y, objavgsize.z / curscale.z);
