@@ -405,7 +405,7 @@ namespace melreBex
                                 int _y0 = (int)Y0;
                                 int _y1 = _y0 + 1;
 
-                                if (X0 >= 0 && X0 < imgwidth && Y0 >= 0 && Y0 < imgheight)
+                                if (X0 >= 0 && X0 < imgwidth - 1 && Y0 >= 0 && Y0 < imgheight - 1)
                                 {
                                     if (imagelabel[_y0, _x0] == curpoly.textureindex ||
                                            imagelabel[_y1, _x0] == curpoly.textureindex ||
