@@ -131,6 +131,18 @@ namespace melreBex.Tests
 				// as big as the objects already there: the copied cuboid itself
 				Assert.NotSame(from.selectedproxies[0], to.CurrentSelectedObject);
 				Assert.Equal(from.selectedproxies[0].zlen, to.CurrentSelectedObject.zlen, 3);
+
+				// a second paste elsewhere, with nothing under the mouse in Translation, adds another copy and
+				// leaves the first where it is
+				ProgramDriver.KeyDown(form, Keys.T);
+				ProgramDriver.Mouse(form.GetimageView(), "Move", MouseButtons.None, 520, 425);
+				ProgramDriver.KeyDown(form, Keys.Control | Keys.V);
+				RubberBand(form, new[] { new Point(450, 380), new Point(600, 470) });
+				PolyProxy second = to.CurrentSelectedObject;
+				RubberBand(form, OverFloor);
+				Assert.NotNull(second);
+				Assert.NotNull(to.CurrentSelectedObject);
+				Assert.NotSame(second, to.CurrentSelectedObject);
 			}
 			finally
 			{

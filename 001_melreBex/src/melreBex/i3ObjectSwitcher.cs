@@ -31,7 +31,8 @@ namespace melreBex
             // Pasting into the editor last copied from does nothing.
             if(imgeditor != copyfrom)
             {
-                imgeditor.Paste(clipborad, mousepos);
+                // Each paste gets clones of its own, so a second paste leaves the first where it is.
+                imgeditor.Paste(clipborad == null ? null : clipborad.ConvertAll(p => p.Clone() as PolyProxy), mousepos);
             }
         }
     }
