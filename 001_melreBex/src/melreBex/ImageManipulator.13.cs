@@ -25,7 +25,6 @@ namespace melreBex
         public void CreateBoxBendingSlices() { throw new NotImplementedException(); }
         private void GetAllPolygons() { throw new NotImplementedException(); }
         public void Test2() { throw new NotImplementedException(); }
-        public void SaveCameraParameters(string filename) { throw new NotImplementedException(); }
         public void SaveHexagons(string filename) { throw new NotImplementedException(); }
         public void ReadHexagons(string filename) { throw new NotImplementedException(); }
         public void SavePolygonSymmetryRelations(string filename) { throw new NotImplementedException(); }
@@ -33,6 +32,21 @@ namespace melreBex
         private void SavePly(string filename, Polygon plg) { throw new NotImplementedException(); }
         private bool ReadAlphaMatting(string filename) { throw new NotImplementedException(); }
         private void RecomputeTextureRegions(PolyProxy box, List<PolyProxy> newboxes) { throw new NotImplementedException(); }
+
+        #region files
+        /// <summary>
+        /// write the camera as CameraCalibrator.Read reads it, e.g. to "&lt;imagename&gt;_camera.txt"
+        /// </summary>
+        public void SaveCameraParameters(string filename)
+        {
+            if (cameracalibrator == null)
+                return;
+            StreamWriter f_camera = new StreamWriter(filename);
+            cameracalibrator.Save(f_camera);
+            f_camera.Close();
+            Program.OutputText("Saved camera parameters to: " + filename, true);
+        }
+        #endregion
 
         #region textures
         /// <summary>
