@@ -1048,7 +1048,7 @@ namespace melreBex
 			}
 		}
 
-		private void AlignCoplanar(Polygon p, Polygon q)
+		public void AlignCoplanar(Polygon p, Polygon q)
 		{
 			Vector3d ctr = q.center.pos;
 			Vector3d n = q.normal;
