@@ -23,19 +23,20 @@ namespace melreBex
 
         /// <summary>
         /// rebuild the edit handles of a proxy: an arrow along the normal of each face, index-aligned with
-        /// its polygons, and a ring of RotationSlices points around it, ballsize outside its farthest point
+        /// its polygons, and a ring of RotationSlices points around its base, ballsize outside its corners
         /// </summary>
         public void CreateProxyEditMetaphors(PolyProxy proxy)
         {
+            Polygon bottom = proxy.polygons[0];
             double radius = 0;
-            foreach (Point3 p in proxy.points3)
-                radius = Math.Max(radius, (p.pos - proxy.center.pos).Length());
+            foreach (Point3 p in bottom.points3)
+                radius = Math.Max(radius, (p.pos - bottom.center.pos).Length());
 
             proxy.transmetaphors.Clear();
             foreach (Polygon plg in proxy.polygons)
                 proxy.transmetaphors.Add(new TranslationMetaphor(plg.center.pos, plg.normal, radius / 2));
 
-            proxy.rotationmetaphor = new RotationMetaphor(proxy.center.pos, proxy.polygons[0].normal, radius + ballsize, RotationSlices);
+            proxy.rotationmetaphor = new RotationMetaphor(bottom.center.pos, bottom.normal, radius + ballsize, RotationSlices);
         }
 
         /// <summary>
@@ -92,10 +93,8 @@ namespace melreBex
         {
             if (selectedmetaphor == null)
                 return;
-            Vector3d p;
-            double dis;
-            SelectMetaphorPoint(mousepos, selectedmetaphor, out p, out dis);
-            selectedmetaphor.start = new Point3(p);
+            SelectMetaphorEndingPoint(mousepos);
+            selectedmetaphor.start = selectedmetaphor.end;
             selectedmetaphor.end = null;
         }
 
@@ -167,6 +166,7 @@ namespace melreBex
         /// </summary>
         public void DeformProxy(PolyProxy proxy, Matrix4d T, Vector3d center)
         {
+            BindTexturesBeforeMoving();
             foreach (Point3 p in proxy.points3)
                 p.pos = TransformPoint(T, p.oldpos, center);
             UpdateDeformedProxy(proxy);
@@ -177,6 +177,7 @@ namespace melreBex
         /// </summary>
         public void DeformPolygon(Polygon plg, Matrix4d T)
         {
+            BindTexturesBeforeMoving();
             foreach (Point3 p in plg.points3)
                 p.pos = TransformPoint(T, p.oldpos, new Vector3d());
             UpdateDeformedProxy(plg.hostproxy);
@@ -186,6 +187,7 @@ namespace melreBex
         {
             if (selectedlinesegment == null)
                 return;
+            BindTexturesBeforeMoving();
             selectedlinesegment.u3.pos = TransformPoint(T, selectedlinesegment.u3.oldpos, new Vector3d());
             selectedlinesegment.v3.pos = TransformPoint(T, selectedlinesegment.v3.oldpos, new Vector3d());
             UpdateDeformedProxy(selectedproxy);
@@ -254,6 +256,28 @@ namespace melreBex
             Vector3d d = p - center;
             Vector4d v = T * new Vector4d(d.x, d.y, d.z, 1);
             return center + new Vector3d(v.x, v.y, v.z) / v.w;
+        }
+
+        /// <summary>
+        /// bind the photo's pixels to the faces that show them while the proxies are still where the photo
+        /// shows them: the pixels under the proxies are the objects', the rest the room's
+        /// </summary>
+        void BindTexturesBeforeMoving()
+        {
+            if (textbinded)
+                return;
+            foreach (PolyProxy proxy in polyproxies)
+            {
+                foreach (Polygon plg in proxy.polygons)
+                {
+                    Quad box = GetPointsEnclosingQuad(plg.points);
+                    for (int y = Math.Max(0, (int)box.points[0].pos.y); y <= Math.Min(imgheight - 1, (int)box.points[2].pos.y); y++)
+                        for (int x = Math.Max(0, (int)box.points[0].pos.x); x <= Math.Min(imgwidth - 1, (int)box.points[2].pos.x); x++)
+                            if (Shape2D.PointInPoly(new Vector2d(x, y), plg))
+                                imagelabel[y, x] = 1;
+                }
+            }
+            BindTextures();
         }
 
         /// <summary>
