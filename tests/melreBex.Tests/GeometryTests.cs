@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Emgu.CV;
 using Emgu.CV.Structure;
@@ -23,8 +24,18 @@ namespace melreBex.Tests
 
 		static object Call(string name, Type[] types, params object[] args)
 		{
+			return CallOn(new ImageManipulator(), name, types, args);
+		}
+
+		static object CallOn(ImageManipulator im, string name, Type[] types, params object[] args)
+		{
 			MethodInfo m = typeof(ImageManipulator).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, types, null);
-			return m.Invoke(new ImageManipulator(), args);
+			return m.Invoke(im, args);
+		}
+
+		static object Field(ImageManipulator im, string name)
+		{
+			return typeof(ImageManipulator).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(im);
 		}
 
 		[Fact]
@@ -146,6 +157,51 @@ namespace melreBex.Tests
 			double[] x = optimizer.LMOptimize_Joint(0);
 			for (int i = 0; i < truth.Length; i++)
 				Assert.Equal(truth[i], x[i], 4);
+		}
+
+		[Fact]
+		public void FrontFacesWinTheLabelsAndAlignedProxiesTouchTheirHosts()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator im = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				CameraCalibrator camera = (CameraCalibrator)Field(im, "cameracalibrator");
+				PolyProxy box = ((List<PolyProxy>)Field(im, "polyproxies"))[0];
+
+				// the box's top is seen at its middle; its bottom is hidden there behind a side
+				CallOn(im, "GeneratePolygonIds", Type.EmptyTypes);
+				Dictionary<Polygon, int> ids = (Dictionary<Polygon, int>)Field(im, "polyids");
+				Polygon[] faces = box.polygons.ToArray();
+				Type[] types = { typeof(int), typeof(int), typeof(Polygon[]) };
+				Assert.Equal(ids[faces[1]], CallOn(im, "FindNewPixelLabel", types, (int)faces[1].center2.y, (int)faces[1].center2.x, faces));
+				Assert.NotEqual(ids[faces[0]], CallOn(im, "FindNewPixelLabel", types, (int)faces[0].center2.y, (int)faces[0].center2.x, faces));
+
+				// a copy set on the box keeps its image, stands on the box's top and rides with it
+				PolyProxy on = (PolyProxy)box.Clone();
+				Vector2d seen = camera.ComputePointImgPos(on.points3[0].pos);
+				CallOn(im, "AlignOnObjects", new[] { typeof(PolyProxy[]) }, (object)new PolyProxy[] { on, box });
+				Assert.Equal(0.75, on.points3.Min(p => p.pos.z), 9);
+				Assert.Equal(0, (camera.ComputePointImgPos(on.points3[0].pos) - seen).Length(), 6);
+				Assert.Contains(on, box.onobjects);
+
+				// a copy turned by 10 degrees and pushed into the box's side at x = 1.8 comes out flush with it
+				PolyProxy attached = (PolyProxy)box.Clone();
+				Matrix4d T = Matrix4d.TranslationMatrix(new Vector3d(0.75, 0, 0)) * Matrix4d.RotationMatrix(Vector3d.Zaxis, Math.PI / 18);
+				ImageManipulator.TruelyDeformProxy(attached, T, new Vector3d(1.4, 1.8, 0), 1);
+				CallOn(im, "AlignAttachingObjects", new[] { typeof(PolyProxy[]) }, (object)new PolyProxy[] { attached, box });
+				Assert.Equal(1.8, attached.points3.Min(p => p.pos.x), 9);
+				Assert.Equal(attached.points3[0].pos.y, attached.points3[1].pos.y, 9);
+				// one along its sides, overlapping it, is pushed out away from it
+				attached = (PolyProxy)box.Clone();
+				ImageManipulator.TruelyDeformProxy(attached, Matrix4d.TranslationMatrix(new Vector3d(0.3, 0.1, 0)), new Vector3d(), 1);
+				CallOn(im, "AlignAttachingObjects", new[] { typeof(PolyProxy[]) }, (object)new PolyProxy[] { attached, box });
+				Assert.Equal(1.8, attached.points3.Min(p => p.pos.x), 9);
+			}
+			finally
+			{
+				form.Close();
+			}
 		}
 
 		[Fact]

@@ -13,6 +13,8 @@ namespace melreBex
             MyGeometry.Vector3d l3 = new MyGeometry.Vector3d(p3, 1.0);
             MyGeometry.Vector3d l4 = new MyGeometry.Vector3d(p4, 1.0);
             MyGeometry.Vector3d inter = (l1.Cross(l2)).Cross(l3.Cross(l4));
+            if (inter.z == 0)
+                return false;
             MyGeometry.Vector2d interpt = inter.HomogenousNormalize().ToVector2d();
 
             double ratio1 = (interpt - p1).Dot((p2 - p1).Normalize());
