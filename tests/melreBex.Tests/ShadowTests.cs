@@ -65,6 +65,35 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void DeletedCuboidTakesItsShadowAlongAndAPhotoAloneCastsNone()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				typeof(ImageManipulator).GetField("lightpos", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(img, Light);
+				ImageView view = form.GetimageView();
+				Point behind = ImagePoint(img, 1.2, 2.6);
+				ProgramDriver.Click(form, "toolStripButtonShadow");
+				Assert.NotEqual(ProgramDriver.PhotoColor.ToArgb(), ProgramDriver.Pixel(view, behind.X, behind.Y).ToArgb());
+
+				ProgramDriver.KeyDown(form, Keys.S);
+				ProgramDriver.Drag(view, MouseButtons.Left, new Point(240, 250), new Point(400, 360));
+				ProgramDriver.KeyDown(form, Keys.Delete);
+				Assert.Equal(ProgramDriver.PhotoColor.ToArgb(), ProgramDriver.Pixel(view, behind.X, behind.Y).ToArgb());
+
+				ImageManipulator alone = ProgramDriver.Open(form, ProgramDriver.WritePhoto(false));
+				ProgramDriver.Click(form, "toolStripButtonShadow");
+				Assert.True(alone.ShadowOn);
+				Assert.Equal(ProgramDriver.PhotoColor.ToArgb(), ProgramDriver.Pixel(view, 300, 200).ToArgb());
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
+
+		[Fact]
 		public void LightEstimateRecoversTheLightThatCastTheAnnotatedShadow()
 		{
 			FormMain form = ProgramDriver.Start();

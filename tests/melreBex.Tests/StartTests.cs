@@ -31,7 +31,7 @@ namespace melreBex.Tests
 			{
 				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(false));
 				TabControl tabs = (TabControl)form.Controls.Find("tabControlMain", true)[0];
-				Assert.Equal(1, tabs.TabPages.Count);
+				Assert.Single(tabs.TabPages);
 				Assert.Same(img, tabs.SelectedTab.Tag);
 				Assert.Equal(ProgramDriver.PhotoColor.ToArgb(), ProgramDriver.Pixel(form.GetimageView(), 300, 200).ToArgb());
 			}

@@ -659,9 +659,11 @@ namespace melreBex
             ImageManipulator record = (ImageManipulator)tabControlMain.SelectedTab.Tag;
             if (record != null)
             {
-                // Removing the selected tab changes the selection and raises SelectedIndexChanged,
-                // which loads the next tab's manipulator or null when none remain.
+                // Removing the selected tab changes the selection; the handler of SelectedIndexChanged
+                // then loads the next tab's manipulator or null when none remain. It is called here
+                // too, as the event does not come when the next tab takes the same index.
                 tabControlMain.TabPages.Remove(tabControlMain.SelectedTab);
+                tabControlMain_SelectedIndexChanged(this, EventArgs.Empty);
                 // Renumbering example: with tabs 0, 1 and 2, closing tab 1 leaves the old tab 2
                 // renumbered to 1, keeping SetTabObject lookups in range.
                 byte index = 0;

@@ -194,13 +194,15 @@ namespace melreBex
         }
 
         /// <summary>
-        /// warp the photo's bound face textures to where the proxies are now, and show the result
+        /// warp the photo's bound face textures to where the proxies are now, and show the result, with the
+        /// shadows cast again when they are on
         /// </summary>
         public void DoTxtureMapping()
         {
-            if (!textbinded)
-                return;
-            DoTxtureMapping2();
+            if (textbinded)
+                DoTxtureMapping2();
+            if (ShadowOn)
+                UpdateShadowStatus();
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace melreBex
         {
             Image<Bgr, byte> layer = resultimage ?? image;
             currentshadowpolys.Clear();
-            if (!ShadowOn)
+            if (!ShadowOn || roomlayout == null || cameracalibrator == null)
             {
                 CreateGLTxture(layer, layertxtid);
                 return;
