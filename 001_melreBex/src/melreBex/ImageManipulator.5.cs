@@ -797,28 +797,9 @@ L:
         {
             GetActualGLPoint(ref mousepos);
             //finding all the polyface containing the start point
-            double mindistance = double.MaxValue;
-            PolyProxy polycloset = null;
-            foreach (PolyProxy proxy in polyproxies)
-            {
+            Polygon polycloset = SelectPolygonByPoint(mousepos, polyproxies);
 
-                foreach (Polygon poly in proxy.polygons)
-                {
-                    if (Shape2D.PointInPoly(mousepos, poly))
-                    {
-                        Vector3d objcoord = ProjectScreenPoint2PolyFace(mousepos, poly);  // compute in object space
-
-                        double deepval = GLUProject(objcoord).z;
-                        if (deepval < mindistance)
-                        {
-                            mindistance = deepval;
-                            polycloset = proxy;
-                        }
-                    }
-                }
-            }
-
-            selectedproxy = polycloset;
+            selectedproxy = polycloset == null ? null : polycloset.hostproxy;
 
             int index = polyproxies.IndexOf(selectedproxy);
 
