@@ -274,25 +274,33 @@ namespace melreBex
                 if (r <= 0 || r >= 1)
                     continue;
 
-                List<Point3> newpoint3 = new List<Point3>();
-                List<Point2> newpoint2 = new List<Point2>();
-                for (int i = 0; i < pa.points3.Count; i++)
-                {
-                    Point3 p3 = new Point3(pa.points3[i].pos * r + (1 - r) * pb.points3[i].pos);
-                    newpoint3.Add(p3);
-                    newpoint2.Add(new Point2(cameracalibrator.ComputePointImgPos(p3.pos)));
-                }
-
-                Polygon s = new Polygon(newpoint2);
-                s.points3 = newpoint3;
-                s.sliceindex = sliceIdx;
-                s.sliceratio = r;
-                s.ComputeCenter3();
-                s.ComputeNormal();
-                s.ComputeLinesegmentsP3();
-                slices.Add(s);
+                slices.Add(GetSliceBetween(pa, pb, r, sliceIdx));
             }
             return slices;
+        }
+
+        /// <summary>
+        /// the slice across a box between its end faces pa (at r = 1) and pb (at r = 0), with its image points
+        /// </summary>
+        private Polygon GetSliceBetween(Polygon pa, Polygon pb, double r, int sliceindex)
+        {
+            List<Point3> newpoint3 = new List<Point3>();
+            List<Point2> newpoint2 = new List<Point2>();
+            for (int i = 0; i < pa.points3.Count; i++)
+            {
+                Point3 p3 = new Point3(pa.points3[i].pos * r + (1 - r) * pb.points3[i].pos);
+                newpoint3.Add(p3);
+                newpoint2.Add(new Point2(cameracalibrator.ComputePointImgPos(p3.pos)));
+            }
+
+            Polygon s = new Polygon(newpoint2);
+            s.points3 = newpoint3;
+            s.sliceindex = sliceindex;
+            s.sliceratio = r;
+            s.ComputeCenter3();
+            s.ComputeNormal();
+            s.ComputeLinesegmentsP3();
+            return s;
         }
 
         /// <summary>

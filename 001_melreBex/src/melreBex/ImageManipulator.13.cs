@@ -339,22 +339,7 @@ namespace melreBex
 
             box.bendingslices = new List<Polygon>();
             foreach (double r in ratios)
-            {
-                List<Point3> newpoint3 = new List<Point3>();
-                for (int i = 0; i < pa.points3.Count; i++)
-                    newpoint3.Add(new Point3(pa.points3[i].pos * r + (1 - r) * pb.points3[i].pos));
-                List<Point2> newpoint2 = new List<Point2>();
-                foreach (Point3 v3 in newpoint3)
-                    newpoint2.Add(new Point2(cameracalibrator.ComputePointImgPos(v3.pos)));
-                Polygon s = new Polygon(newpoint2);
-                s.points3 = newpoint3;
-                s.sliceindex = sliceindex;
-                s.sliceratio = r;
-                s.ComputeCenter3();
-                s.ComputeNormal();
-                s.ComputeLinesegmentsP3();
-                box.bendingslices.Add(s);
-            }
+                box.bendingslices.Add(GetSliceBetween(pa, pb, r, sliceindex));
 
             box.slicingboxes = new List<PolyProxy>();
             for (int k = 0; k + 1 < box.bendingslices.Count; k++)
