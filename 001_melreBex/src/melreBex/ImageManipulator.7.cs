@@ -474,18 +474,7 @@ namespace melreBex
 		public void Render2dScene()
 		{
 			Gl.glPushMatrix();
-			Gl.glViewport(0, parentview.Size.Height-glviewporth, glviewportw, glviewporth);
-			
-			Gl.glMatrixMode(Gl.GL_PROJECTION);
-			Gl.glLoadIdentity();
-			Glu.gluOrtho2D(0, glviewportw, glviewporth, 0);
-
-			Gl.glMatrixMode(Gl.GL_MODELVIEW);
-			Gl.glLoadIdentity();
-
-			Gl.glPushMatrix();
-			Gl.glTranslated(imgpos.x, imgpos.y, 0);
-			Gl.glScaled(this.sacleRatio, this.sacleRatio, this.sacleRatio);
+			SetImageProjection();
 
 
 			Gl.glColor3f(1.0f, 1.0f,1.0f);

@@ -134,9 +134,9 @@ namespace melreBex
 
         #region render 2d
         /// <summary>
-        /// set the image projection up again after the 3d scene, and highlight the 2d elements
+        /// image pixels on the viewport, panned and zoomed; pushes the modelview matrix once
         /// </summary>
-        private void HighLightSelection()
+        private void SetImageProjection()
         {
             Gl.glViewport(0, parentview.Size.Height - glviewporth, glviewportw, glviewporth);
 
@@ -150,6 +150,14 @@ namespace melreBex
             Gl.glPushMatrix();
             Gl.glTranslated(imgpos.x, imgpos.y, 0);
             Gl.glScaled(this.sacleRatio, this.sacleRatio, this.sacleRatio);
+        }
+
+        /// <summary>
+        /// set the image projection up again after the 3d scene, and highlight the 2d elements
+        /// </summary>
+        private void HighLightSelection()
+        {
+            SetImageProjection();
             Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_LINE);
 
             HighlightElements2D();
