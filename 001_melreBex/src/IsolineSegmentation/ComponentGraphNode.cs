@@ -71,7 +71,7 @@ namespace IsolineSegmentation
         public int componentIndex = -1;
         public List<ComponentGraphEdge> edges = new List<ComponentGraphEdge>();
         public List<ComponentGraphNode> compatibleNodes = new List<ComponentGraphNode>();
-        public List<Functionality> functionalities;
+        public List<Functionality> functionalities = new List<Functionality>();
 
         
     }

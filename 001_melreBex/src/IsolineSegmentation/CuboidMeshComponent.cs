@@ -34,9 +34,11 @@ namespace IsolineSegmentation
 
         public CuboidMeshComponent(ComponentGraphNode node, string meshfile)
         {
-            StreamReader reader = new StreamReader(meshfile);
-            Mesh m = new Mesh(reader, false);
-            reader.Close();
+            Mesh m;
+            using (StreamReader reader = new StreamReader(meshfile))
+            {
+                m = new Mesh(reader, false);
+            }
             this.mesh = m;
             this.node = node;
             this.node.cuboidMeshComponent =this;

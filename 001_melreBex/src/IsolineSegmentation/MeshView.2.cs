@@ -127,6 +127,16 @@ namespace IsolineSegmentation
                     }
                 }
                 t1.compatibleTriplets = filteredmatch;
+                if (filteredmatch.Count == 0)
+                {
+                    symmetryTriplets.RemoveAt(i--);
+                }
+            }
+            n = symmetryTriplets.Count;
+            if (n == 0)
+            {
+                Program.OutputText("not compatible", true);
+                return;
             }
             #endregion
 
@@ -723,11 +733,11 @@ namespace IsolineSegmentation
             StreamReader sr = new StreamReader(file);
 
             int j = 0;
+            int index = 0;
 
             while (sr.Peek() > -1)
             {
                 line = sr.ReadLine();
-                int index = 0;
                 string[] words = line.Split(splitter);
                 switch (words[0].ToLower())
                 {

@@ -30,11 +30,12 @@ namespace IsolineSegmentation
         		//recreate the components
 				foreach(ComponentGraphNode node in g.nodes)
         		{
-        			StreamReader sr = new StreamReader(node.meshfile);
-        			Mesh m = new Mesh(sr, false);
-        			CuboidMeshComponent component = new CuboidMeshComponent(node,m);
-        			components.Add(component);
-        			sr.Close();
+        			using(StreamReader sr = new StreamReader(node.meshfile))
+        			{
+        				Mesh m = new Mesh(sr, false);
+        				CuboidMeshComponent component = new CuboidMeshComponent(node,m);
+        				components.Add(component);
+        			}
         		}
         		
 	           	//find touching faces of each component
@@ -291,58 +292,60 @@ namespace IsolineSegmentation
         	
 			char []c = {' ','\t'};
         	string s = "";
-			StreamReader sr = new StreamReader(f);
-			while(sr.Peek()>-1)
+			using(StreamReader sr = new StreamReader(f))
 			{
-				s = sr.ReadLine();
-				string[] p = s.Split(c);
-				if(p[0]=="#")
+				while(sr.Peek()>-1)
 				{
-					int indexgraph = int.Parse(p[3]);
-					indexgraph = graphlookupmap[p[1]];
-					ComponentGraph g = spatialgraphs[indexgraph];
-		
-			  		int slots = int.Parse(p[2]);
-			  		List<Slot> slotlist = new List<Slot>();
-					for(int ii=0;ii<slots;ii++)
+					s = sr.ReadLine();
+					string[] p = s.Split(c);
+					if(p[0]=="#")
 					{
-						//face index
-						s = sr.ReadLine();
-						p = s.Split(c);
-						int index = int.Parse(p[0]);
-						int i1 = int.Parse(p[1]);
-						int i2 = int.Parse(p[2]);
-						
-						ComponentGraphNode n1 = g.nodes[i1];
-						ComponentGraphNode n2 = g.nodes[i2];
-						List<double> value = new List<double>();
-						for(int iii=3;iii<p.Length;iii++)
+						int indexgraph = int.Parse(p[3]);
+						indexgraph = graphlookupmap[p[1]];
+						ComponentGraph g = spatialgraphs[indexgraph];
+		
+				  		int slots = int.Parse(p[2]);
+				  		List<Slot> slotlist = new List<Slot>();
+						for(int ii=0;ii<slots;ii++)
 						{
-							if(p[iii]!="")
-								value.Add(double.Parse(p[iii]));
+							//face index
+							s = sr.ReadLine();
+							p = s.Split(c);
+							int index = int.Parse(p[0]);
+							int i1 = int.Parse(p[1]);
+							int i2 = int.Parse(p[2]);
+						
+							ComponentGraphNode n1 = g.nodes[i1];
+							ComponentGraphNode n2 = g.nodes[i2];
+							List<double> value = new List<double>();
+							for(int iii=3;iii<p.Length;iii++)
+							{
+								if(p[iii]!="")
+									value.Add(double.Parse(p[iii]));
+							}
+							List<Vector3d> contactpoint = new List<Vector3d>();
+							double[] w = value.ToArray();
+							for(int iii =0;iii<w.Length;iii+=3)
+							{
+								Vector3d pp = new Vector3d(w,iii);
+								contactpoint.Add(pp);
+							}
+						
+							List<Vector3d> contactpoint2 = new List<Vector3d>();
+							contactpoint2.AddRange(contactpoint);
+							Slot slot = new Slot(n1,n2,contactpoint,index);
+							Slot slot2 = new Slot(n1,n2,contactpoint2,index);
+							slot.clonned = slot2;
+							slot2.clonned = slot;
+						
+							n1.contactSlots.Add(slot);
+							n2.contactSlots.Add(slot2);
+						
 						}
-						List<Vector3d> contactpoint = new List<Vector3d>();
-						double[] w = value.ToArray();
-						for(int iii =0;iii<w.Length;iii+=3)
-						{
-							Vector3d pp = new Vector3d(w,iii);
-							contactpoint.Add(pp);
-						}
-						
-						List<Vector3d> contactpoint2 = new List<Vector3d>();
-						contactpoint2.AddRange(contactpoint);
-						Slot slot = new Slot(n1,n2,contactpoint,index);
-						Slot slot2 = new Slot(n1,n2,contactpoint2,index);
-						slot.clonned = slot2;
-						slot2.clonned = slot;
-						
-						n1.contactSlots.Add(slot);
-						n2.contactSlots.Add(slot2);
-						
-					}
 					
-				}
+					}
 
+				}
 			}
 			
 			//symmetry
@@ -375,6 +378,7 @@ namespace IsolineSegmentation
 	                					
             						slot0.clonned.symmetry = slot0_0.clonned;
             						slot0_0.clonned.symmetry = slot0.clonned;
+            						break;
                 		  		}
                 		  		
                 			}
@@ -386,7 +390,6 @@ namespace IsolineSegmentation
 			
             
 			
-            sr.Close();
 		}
 
 		public static void SaveAllGroundContactSlots()
@@ -457,7 +460,7 @@ namespace IsolineSegmentation
 				string slotfile = "d:\\slotgroundcontacts.txt";
 				StreamWriter sw = new StreamWriter(slotfile,true);
 				
-	            int indexgraph = spatialgraphs.Count;
+	            int indexgraph = spatialgraphs == null ? 0 : spatialgraphs.Count;
 	
 					ComponentGraph g = this.componentGraph;
 					sw.WriteLine("# "+g.meshfile+" "+indexgraph+" "+g.nodes.Count);
@@ -510,11 +513,17 @@ namespace IsolineSegmentation
 
 		public static void SaveAllSymmetryTriplets()
 		{
+            if (spatialgraphs == null)
+                return;
+            
 			string f = "d:\\symmetryTriplets.txt";
         	StreamWriter sw = new StreamWriter(f);
         		
         	foreach(ComponentGraph g in spatialgraphs)
         	{
+            	if(g.symmtryTriplets==null)
+            		g.GetSymmetryTriplets();
+            
         		List<SymmetryTriplet> triplets = new List<SymmetryTriplet>();
         		foreach(SymmetryTriplet triplet in g.symmtryTriplets)
         		{
@@ -535,7 +544,7 @@ namespace IsolineSegmentation
         				
         		}
         		
-        		int indexgraph = spatialgraphs.Count;
+        		int indexgraph = spatialgraphs.IndexOf(g);
         	 	sw.WriteLine("# "+g.meshfile+" "+indexgraph+" "+triplets.Count);
             
         		foreach(SymmetryTriplet triplet in triplets)
@@ -831,12 +840,14 @@ namespace IsolineSegmentation
 				Vector3d center = component.boundingBox.center.pos;
 				int componentvindex=0;
 				int componentfindex=0;
+				//shift a copy, so the component itself stays in place
+				double[] vertexPos = (double[])component.vertexPos.Clone();
 				
 				for(int j=0;j<components;j++)
 				{
-					component.vertexPos[componentfindex] -= (center.x);
-					component.vertexPos[componentfindex+1] -= (center.y);
-					component.vertexPos[componentfindex+2] -= (center.z);
+					vertexPos[componentfindex] -= (center.x);
+					vertexPos[componentfindex+1] -= (center.y);
+					vertexPos[componentfindex+2] -= (center.z);
 					componentfindex+=3;
 				}
 
@@ -845,9 +856,9 @@ namespace IsolineSegmentation
 				for(int j=0;j<components;j++)
 				{
 					s.Write("v ");
-					s.Write(component.vertexPos[componentvindex]+" ");
-					s.Write(component.vertexPos[componentvindex+1]+" ");
-					s.Write(component.vertexPos[componentvindex+2]);
+					s.Write(vertexPos[componentvindex]+" ");
+					s.Write(vertexPos[componentvindex+1]+" ");
+					s.Write(vertexPos[componentvindex+2]);
 					s.WriteLine();
 					componentvindex+=3;
 				}

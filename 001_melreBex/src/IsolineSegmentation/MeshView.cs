@@ -133,10 +133,17 @@ namespace IsolineSegmentation
 		   [System.Runtime.InteropServices.In] IntPtr font
 		);
 		/// <summary>
+		/// Deletes a GDI object, here the font handle once its glyph lists are built.
+		/// </summary>
+		[System.Runtime.InteropServices.DllImport("GDI32.DLL")]
+		public static extern bool DeleteObject(
+		   [System.Runtime.InteropServices.In] IntPtr hObject
+		);
+		/// <summary>
 		/// Borrows the HDC of the paint Graphics, selects a bold 10-point Arial into it, asks WGL
-		/// for bitmap lists at fontBase, then restores the old font and releases the HDC. The
-		/// exception comes only after the release, so the DC is returned even on failure. A current
-		/// GL context is required, which OnPaint provides.
+		/// for bitmap lists at fontBase, then restores the old font, deletes the new one and
+		/// releases the HDC. The exception comes only after the release, so the DC is returned and
+		/// the font freed even on failure. A current GL context is required, which OnPaint provides.
 		/// </summary>
 		private void BuildFont(PaintEventArgs pe)
 		{
@@ -155,6 +162,8 @@ namespace IsolineSegmentation
 
 			bool retval = wglUseFontBitmaps(dc, 0, 128, fontBase);
 			SelectObject(dc, oldFont);
+			DeleteObject(newFont);
+			f.Dispose();
 
 
 			pe.Graphics.ReleaseHdc(dc);
@@ -680,6 +689,7 @@ namespace IsolineSegmentation
 			// Runs before the DesignMode check, using this paint's HDC, and only once.
 			if(!initFont)
 			{
+				MakeCurrent();
 				BuildFont(e);
 				initFont = true;
 			}
