@@ -32,6 +32,8 @@ namespace melreBex
         public extern static bool wglUseFontBitmaps(IntPtr hDC, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)]uint first, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)]uint count, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)]uint listBase);
         [System.Runtime.InteropServices.DllImport("GDI32.DLL", EntryPoint = "SelectObject")]
         public static extern IntPtr SelectObject([System.Runtime.InteropServices.In] IntPtr hDC, [System.Runtime.InteropServices.In] IntPtr font);
+        [System.Runtime.InteropServices.DllImport("GDI32.DLL", EntryPoint = "DeleteObject")]
+        public static extern bool DeleteObject([System.Runtime.InteropServices.In] IntPtr hObject);
 
         #endregion
 
@@ -98,9 +100,9 @@ namespace melreBex
         /// <summary>
         /// Needs the paint event's device context, so it runs from the first OnPaint. It reserves
         /// 128 consecutive lists, selects a 10-point bold Arial font into the DC, generates bitmap
-        /// lists for codes 0 to 127, and restores the previous font and releases the DC before
-        /// checking the result, so the DC is returned even when generation fails and the exception
-        /// is thrown.
+        /// lists for codes 0 to 127, and restores the previous font, deletes the new one and
+        /// releases the DC before checking the result, so the DC is returned and the font freed
+        /// even when generation fails and the exception is thrown.
         /// </summary>
         private void BuildFont(System.Windows.Forms.PaintEventArgs pe)
         {
@@ -112,6 +114,8 @@ namespace melreBex
             hFont = MeshView.SelectObject(hDC, hf);
             bool success = MeshView.wglUseFontBitmaps(hDC, 0, 128, fontBase);
             MeshView.SelectObject(hDC, hFont);
+            MeshView.DeleteObject(hf);
+            f.Dispose();
             pe.Graphics.ReleaseHdc(hDC);
             if (!success)
                 throw new System.Exception();
@@ -406,7 +410,7 @@ namespace melreBex
         public void GetFrontsFromStroke()
         {
 
-            if (screenStrokePoints.Count < 1)
+            if (screenStrokePoints.Count < 2)
                 return;
 
             ObtainGLProjector();
@@ -766,6 +770,7 @@ namespace melreBex
             // device context.
             if (!this.initFont)
             {
+                MakeCurrent();
                 BuildFont(e);
                 this.initFont = true;
             }
@@ -1324,7 +1329,7 @@ namespace melreBex
                     if (screenRect.Contains((int)t.x, (int)t.y))
                     {
                         bool to = selectRect.Contains((int)t.x, (int)t.y);
-                        to &= useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
+                        to &= !useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
                         if (to) mesh.Flag[index] = 1;
                     }
                     index++;
@@ -1341,7 +1346,7 @@ namespace melreBex
                     if (screenRect.Contains((int)t.x, (int)t.y))
                     {
                         bool to = selectRect.Contains((int)t.x, (int)t.y);
-                        to &= useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
+                        to &= !useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
                         if (to) mesh.Flag[index] = 0;
                     }
                     index++;
@@ -1358,7 +1363,7 @@ namespace melreBex
                     if (screenRect.Contains((int)t.x, (int)t.y))
                     {
                         bool to = selectRect.Contains((int)t.x, (int)t.y);
-                        to &= useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
+                        to &= !useDepthTest || (projector.GetDepthValue((int)t.x, (int)t.y) - t.z >= depthTolerance);
                         mesh.Flag[index] = (to) ? (byte)1 : (byte)0;
                     }
                     index++;
@@ -1558,7 +1563,7 @@ namespace melreBex
             Gl.glPushMatrix();
             Gl.glLoadIdentity();
 
-            Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_LINES);
+            Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_LINE);
             Gl.glDisable(Gl.GL_CULL_FACE);
             Gl.glDisable(Gl.GL_DEPTH_TEST);
             Gl.glColor3ub(c.R, c.G, c.B);
