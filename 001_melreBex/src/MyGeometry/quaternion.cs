@@ -42,12 +42,12 @@ namespace MyGeometry
         // create quaternion from euler angles
         public quaternion(double theta_z, double theta_y, double theta_x)
         {
-            double coth_z = 0.5 * Math.Cos(theta_z);
-            double coth_y = 0.5 * Math.Cos(theta_y);
-            double coth_x = 0.5 * Math.Cos(theta_x);
-            double sith_z = 0.5 * Math.Sin(theta_z);
-            double sith_y = 0.5 * Math.Sin(theta_y);
-            double sith_x = 0.5 * Math.Sin(theta_x);
+            double coth_z = Math.Cos(0.5 * theta_z);
+            double coth_y = Math.Cos(0.5 * theta_y);
+            double coth_x = Math.Cos(0.5 * theta_x);
+            double sith_z = Math.Sin(0.5 * theta_z);
+            double sith_y = Math.Sin(0.5 * theta_y);
+            double sith_x = Math.Sin(0.5 * theta_x);
 
             s = coth_z * coth_y * coth_x + sith_z * sith_y * sith_x;
             v.x = coth_z * coth_y * sith_x - sith_z * sith_y * coth_x;
@@ -57,12 +57,12 @@ namespace MyGeometry
         // create quaternion from euler angles
         public quaternion(Vector3d angles)
         {
-            double coth_z = 0.5 * Math.Cos(angles.z);
-            double coth_y = 0.5 * Math.Cos(angles.y);
-            double coth_x = 0.5 * Math.Cos(angles.x);
-            double sith_z = 0.5 * Math.Sin(angles.z);
-            double sith_y = 0.5 * Math.Sin(angles.y);
-            double sith_x = 0.5 * Math.Sin(angles.x);
+            double coth_z = Math.Cos(0.5 * angles.z);
+            double coth_y = Math.Cos(0.5 * angles.y);
+            double coth_x = Math.Cos(0.5 * angles.x);
+            double sith_z = Math.Sin(0.5 * angles.z);
+            double sith_y = Math.Sin(0.5 * angles.y);
+            double sith_x = Math.Sin(0.5 * angles.x);
 
             s = coth_z * coth_y * coth_x + sith_z * sith_y * sith_x;
             v.x = coth_z * coth_y * sith_x - sith_z * sith_y * coth_x;
