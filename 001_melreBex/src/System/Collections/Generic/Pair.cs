@@ -25,5 +25,10 @@ namespace System.Collections.Generic
 			}
 			return false;
 		}
+
+		// Symmetric in the two items, so a swapped pair, which Equals counts as equal, hashes alike.
+		public override int GetHashCode() {
+			return this.Item1.GetHashCode() ^ this.Item2.GetHashCode();
+		}
 	}
 }
