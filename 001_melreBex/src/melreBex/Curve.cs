@@ -301,7 +301,8 @@ namespace melreBex
                 Vector2d p0 = controlPoints[i].pos;
                 Vector2d p1 = controlPoints[(i + 1) % cpCount].pos;
                 double step = 1.0 / subdivisionLevel;
-                // Samples start at p0 and stop short of p1, which the next segment starts with.
+                // Samples start at p0 and stop short of p1, which the next segment starts with; an
+                // open curve's last handle is added after the loop.
                 for(int j = 0; j < subdivisionLevel; j++)
                 {
                     double ratio = step * j;
@@ -310,6 +311,10 @@ namespace melreBex
                     // index.
                     curvePoints.Add(new CurvePoint(pos, i));
                 }
+            }
+            if (!isClosed && cpCount > 1)
+            {
+                curvePoints.Add(new CurvePoint(controlPoints[cpCount - 1].pos, cpCount - 2));
             }
 
             numofPoints = curvePoints.Count;
