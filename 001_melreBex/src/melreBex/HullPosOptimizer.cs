@@ -81,13 +81,16 @@ namespace melreBex
                 lambda = new double[points.Length];
                 indices = new int[points.Length];
             }
+            MyGeometry.Vector2d[] shape = new MyGeometry.Vector2d[hull.points.Count];
+            for (int i = 0; i < shape.Length; i++)
+                shape[i] = new MyGeometry.Vector2d(x[i * 2], x[i * 2 + 1]);
             int k = 0;
             foreach (Point2 pt in points)
             {
                 //find closest point on the shape
                 int idx;
                 double mydst;
-                Shape2D.Point2PolyBoundaryDist(pt.pos, hull, out idx, out mydst);
+                Shape2D.Point2PolyBoundaryDist(pt.pos, shape, out idx, out mydst);
                 lambda[k] = mydst;
                 indices[k] = idx;
 
