@@ -247,7 +247,7 @@ namespace melreBex
                     alglib.minlmresults(state, out xarr, out rep);
                     optimizationprocess.Add(new Vector3d(xarr[0], xarr[1], xarr[2]));
                     double[] firstore2 = new double[numvectors];
-                    function1_fvec(xstore, firstore2, null);
+                    function1_fvec(xarr, firstore2, null);
                     fval = firstore2.Sum(val => val * val);
                     firvecdiff = prevfval == double.MinValue ? 100 : Math.Abs(fval - prevfval);
                     prevfval = fval;
