@@ -23,6 +23,21 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void OpenPolyLineEndsAtItsLastHandle()
+		{
+			PolyLine line = new PolyLine(new List<Vector2d> { new Vector2d(0, 0), new Vector2d(4, 0), new Vector2d(4, 4) });
+			line.SetSubdivisionLevel(4);
+			line.GetCurvePoints();
+			Assert.Equal(9, line.numofPoints);
+			Assert.Equal(new Vector2d(3, 0), line.curvePoints[3].pos);
+			Assert.Equal(new Vector2d(4, 4), line.curvePoints[8].pos);
+			// closed, it runs back to the first handle without repeating it
+			line.isClosed = true;
+			line.GetCurvePoints();
+			Assert.Equal(12, line.numofPoints);
+		}
+
+		[Fact]
 		public void PriorityQueueGivesTheSmallestFirst()
 		{
 			PriorityQueue queue = new PriorityQueue();
@@ -32,6 +47,15 @@ namespace melreBex.Tests
 			while (!queue.IsEmpty())
 				order.Add((int)queue.DeleteMin());
 			Assert.Equal(new[] { -7, -3, -3, 0, 1, 5, 8, 12 }, order);
+		}
+
+		[Fact]
+		public void EqualAndSwappedPairsAreFoundInAHashSet()
+		{
+			HashSet<Pair<int, int>> pairs = new HashSet<Pair<int, int>> { new Pair<int, int>(1, 2) };
+			Assert.Contains(new Pair<int, int>(1, 2), pairs);
+			Assert.Contains(new Pair<int, int>(2, 1), pairs);
+			Assert.DoesNotContain(new Pair<int, int>(1, 3), pairs);
 		}
 	}
 }

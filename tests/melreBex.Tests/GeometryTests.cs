@@ -160,6 +160,35 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void QuaternionFromEulerAnglesIsTheirUnitRotation()
+		{
+			// angles about z, y and x give the turn Rz Ry Rx, of unit length
+			Vector3d p = new Vector3d(1, 2, 3);
+			Matrix3d R = ImageManipulator.Angles2RotationRhs(0.3, -0.4, 1.1);
+			quaternion q = new quaternion(0.3, -0.4, 1.1);
+			Assert.Equal(1, q.length(), 9);
+			Near(q.ToMatrix3d() * p, R * p);
+			Near(new quaternion(new Vector3d(1.1, -0.4, 0.3)).ToMatrix3d() * p, R * p);
+		}
+
+		[Fact]
+		public void HullRefitMovesItsCornersOntoThePointsAlongItsSides()
+		{
+			// a 10 x 10 square fitted to points along the sides of a 12 x 12 one grows to it
+			Hull hull = new Hull(new[] { new Point2(new Vector2d(0, 0)), new Point2(new Vector2d(10, 0)), new Point2(new Vector2d(10, 10)), new Point2(new Vector2d(0, 10)) });
+			Vector2d[] target = { new Vector2d(0, 0), new Vector2d(12, 0), new Vector2d(12, 12), new Vector2d(0, 12) };
+			List<Point2> points = new List<Point2>();
+			for (int i = 0; i < 4; i++)
+				for (int j = 1; j < 4; j++)
+					points.Add(new Point2(target[i] + (target[(i + 1) % 4] - target[i]) * (j / 4.0)));
+			HullPosOptimizer optimizer = new HullPosOptimizer();
+			optimizer.Init(hull, points.ToArray());
+			optimizer.LMOptimize();
+			for (int i = 0; i < 4; i++)
+				Assert.Equal(0, (hull.points[i].pos - target[i]).Length(), 3);
+		}
+
+		[Fact]
 		public void FrontFacesWinTheLabelsAndAlignedProxiesTouchTheirHosts()
 		{
 			FormMain form = ProgramDriver.Start();
