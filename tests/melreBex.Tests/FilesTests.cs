@@ -12,7 +12,7 @@ namespace melreBex.Tests
 	/// </summary>
 	public class FilesTests
 	{
-		static CameraCalibrator ReadCamera(string filename)
+		internal static CameraCalibrator ReadCamera(string filename)
 		{
 			CameraCalibrator camera = new CameraCalibrator();
 			using (StreamReader sr = new StreamReader(filename))

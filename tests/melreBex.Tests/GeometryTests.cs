@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Emgu.CV;
@@ -202,6 +203,94 @@ namespace melreBex.Tests
 			{
 				form.Close();
 			}
+		}
+
+		static CameraCalibrator ExampleCamera()
+		{
+			CameraCalibrator camera = FilesTests.ReadCamera(Path.ChangeExtension(ProgramDriver.WritePhoto(true), null) + "_camera.txt");
+			camera.ComputeParameters();
+			return camera;
+		}
+
+		static void NearVP(Vector2d found, Vector3d vp)
+		{
+			Assert.Equal(0, (found - vp.ToVector2d()).Length() / vp.ToVector2d().Length(), 6);
+		}
+
+		[Fact]
+		public void CalibrationFailsWithoutAFocalLengthAndTwoKnownHeightsFixTheScale()
+		{
+			// all three vanishing points far outside the image, or one far and the image centre's foot off the
+			// line between the near two (the squared focal length is negative): no camera
+			Assert.False(new CameraCalibrator().Calibrate(new Vector2d(1e6, 0), new Vector2d(-1e6, 10), new Vector2d(0, 1e7), 640, 480));
+			Assert.False(new CameraCalibrator().Calibrate(new Vector2d(1e6, 0), new Vector2d(400, 100), new Vector2d(600, 100), 640, 480));
+
+			// the example camera's translation back from two points of one vertical at heights 0.75 and 0.2
+			CameraCalibrator camera = ExampleCamera();
+			Vector3d t = camera.camera_t;
+			Vector2d o = camera.ComputePointImgPos(new Vector3d(0, 0, 0));
+			Vector2d p = camera.ComputePointImgPos(new Vector3d(1, 1.2, 0.75)), q = camera.ComputePointImgPos(new Vector3d(1, 1.2, 0.2));
+			camera.ComputeFullProjectionMatrix(o, p, 0.75, q, 0.2);
+			Assert.Equal(0, (camera.camera_t - t).Length(), 6);
+		}
+
+		[Fact]
+		public void HexagonPointsGiveTheVanishingPointsAndLinesMeetAroundACenter()
+		{
+			// the cuboid's six outline corners, tops and bottoms of its three visible verticals, then those verticals
+			CameraCalibrator camera = ExampleCamera();
+			GeomCamCalibrator six = new GeomCamCalibrator();
+			Vector2d[] corners = { new Vector2d(1.8, 2.4), new Vector2d(1.8, 1.2), new Vector2d(1.0, 1.2) };
+			foreach (Vector2d c in corners)
+			{
+				six.AddPoint(new Point2(camera.ComputePointImgPos(new Vector3d(c, 0.75))));
+				six.AddPoint(new Point2(camera.ComputePointImgPos(new Vector3d(c, 0))));
+			}
+			for (int i = 0; i < 6; i += 2)
+				six.AddLineSegment(six.points[i], six.points[i + 1]);
+			Vector2d[] vps;
+			Vector2d origin;
+			six.GetInitialValues(out vps, out origin);
+			NearVP(vps[2], camera.zvanishingpoint);
+			bool xfirst = vps[0].x > vps[1].x == camera.xvanishingpoint.x > camera.yvanishingpoint.x;
+			NearVP(vps[xfirst ? 0 : 1], camera.xvanishingpoint);
+			NearVP(vps[xfirst ? 1 : 0], camera.yvanishingpoint);
+
+			// x = +-1, y = +-1 and x + y = +-3 meet in twelve points, sorted by angle from +y around the centre
+			Vector3d[] lines = { new Vector3d(1, 0, -1), new Vector3d(1, 0, 1), new Vector3d(0, 1, -1), new Vector3d(0, 1, 1), new Vector3d(1, 1, -3), new Vector3d(1, 1, 3) };
+			Vector2d[] around = HexagonFinder.FindHexagon(lines, new Vector2d(0, 0));
+			Assert.Equal(12, around.Length);
+			Assert.Equal(new Vector2d(-1, 4), around[0]);
+			foreach (Vector2d meet in new[] { new Vector2d(1, 1), new Vector2d(-1, -1), new Vector2d(1, 2), new Vector2d(-4, 1) })
+				Assert.Contains(meet, around);
+		}
+
+		[Fact]
+		public void RoomCornersAreDraggedAlongTheirOwnAxes()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				// the example's room: Y dragged by nothing leaves the tops of the walls where they are
+				RoomLayout room = (RoomLayout)Field(ProgramDriver.Open(form, ProgramDriver.WritePhoto(true)), "roomlayout");
+				Vector2d u = room.U.pos, v = room.V.pos;
+				room.currmovingpoint = room.Y;
+				room.Update(new Vector2d());
+				Assert.Equal(0, (room.U.pos - u).Length(), 6);
+				Assert.Equal(0, (room.V.pos - v).Length(), 6);
+			}
+			finally
+			{
+				form.Close();
+			}
+
+			// upright walls put the vertical vanishing point at infinity: Z goes up its vertical
+			Vector2d[] corners = { new Vector2d(100, 400), new Vector2d(300, 450), new Vector2d(500, 400), new Vector2d(300, 350),
+				new Vector2d(100, 100), new Vector2d(300, 50), new Vector2d(500, 100), new Vector2d(300, 150) };
+			RoomLayout upright = new RoomLayout(new PolyProxy(corners.Select(c => new Point2(c)).ToArray(), new Point3[8]));
+			upright.currmovingpoint = upright.Z;
+			upright.Update(new Vector2d(5, -20));
+			Assert.Equal(new Vector2d(300, 30), upright.Z.pos);
 		}
 
 		[Fact]

@@ -168,6 +168,10 @@ namespace melreBex
 				cx = pp1.x + t * (pp2.x - pp1.x);
 				cy = pp1.y + t * (pp2.y - pp1.y);
 				var f2sq = cx * (pp1.x + pp2.x) + cy * (pp2.y + pp1.y) - (pp1.x * pp2.x + pp2.y * pp1.y + cx * cx + cy * cy);
+				if (f2sq < 0) {
+						Program.OutputText ("Calibration failed: focal length negative!!", true);
+						return false;
+				}
 				f = Math.Sqrt (f2sq);
 			}
 			if (chkcount == 1) {  
@@ -230,6 +234,10 @@ namespace melreBex
 				camera_K [0, 2] = cx;
 				camera_K [1, 2] = cy;
 			}
+			else if (chkcount == 3) {
+				Program.OutputText ("Calibration failed: all vanishing points far away!!", true);
+				return false;
+			}
 
 			Program.OutputText ("principal point = (" + camera_K [0, 2] + "," + camera_K [1, 2] + ")", true);
 			return true;
@@ -289,9 +297,11 @@ namespace melreBex
 
 			double[] r = new double[2];  
 			alt_x1x2.Mul(M.Transpose()).Multiply(ff, r);
-			double scale = r[1];
+			// p and q lie on one vertical, so q's depth is r[1] times the height between them
+			double scale = r[1] * (height_q - height_p);
 
-			Vector3d sp = new Vector3d(q, 1) * scale;
+			// q taken down its height along the vertical: the ground point under it
+			Vector3d sp = new Vector3d(q, 1) * scale - new Vector3d(ff[0], ff[1], ff[2]) * height_q;
 
 			Vector3d xv = new Vector3d(KR[0, 0], KR[1, 0], KR[2, 0]);
 			Vector3d yv = new Vector3d(KR[0, 1], KR[1, 1], KR[2, 1]);

@@ -36,8 +36,8 @@ namespace melreBex
             LineSegment seg = new LineSegment(p, q);
             linesegments.Add(seg);
 
-            // test whether it is finish
-            if (points.Count == 6) Finish();
+            // test whether it is finish: the six points and the three user segments are in
+            if (points.Count == 6 && linesegments.Count == 3) Finish();
         }
 
         public void Finish()
@@ -364,6 +364,8 @@ namespace melreBex
             Array.Sort(angles, arr);
 
             Vector2d[] ret = new Vector2d[angles.Length];
+            for (int i = 0; i < arr.Length; i++)
+                ret[i] = arr[i];
 
             return ret;
         }

@@ -86,10 +86,10 @@ namespace melreBex {
             MyGeometry.Vector3d V3gr = new MyGeometry.Vector3d(V.pos, 1);
             MyGeometry.Vector3d U3r = new MyGeometry.Vector3d(U.pos, 1);
 
-            vp3[0] = Y3d.Cross(O3r).Cross(O3d.Cross(Z3d));
-            vp3[0].HomogenousNormalize();
-            vp3[1] = X3d.Cross(O3gr).Cross(U3d.Cross(Z3d));
+            vp3[1] = Y3d.Cross(O3r).Cross(O3d.Cross(Z3d));
             vp3[1].HomogenousNormalize();
+            vp3[0] = X3d.Cross(O3gr).Cross(U3d.Cross(Z3d));
+            vp3[0].HomogenousNormalize();
             vp3[2] = Y3r.Cross(V3gr).Cross(X3gr.Cross(U3r));
             vp3[2].HomogenousNormalize();
 
@@ -208,7 +208,7 @@ namespace melreBex {
             } else {
                 MyGeometry.Vector2d asis_dir = (vp3[2].ToVector2d() - O.pos).Normalize();
                 if (double.IsInfinity(Math.Abs(vp3[2].y))) {
-                    asis_dir = new MyGeometry.Vector2d(1, 0);
+                    asis_dir = new MyGeometry.Vector2d(0, 1);
                 }
                 MyGeometry.Vector2d off_Asis = off.Dot(asis_dir) * asis_dir;
                 Z.pos = Z.oldpos + off_Asis;
