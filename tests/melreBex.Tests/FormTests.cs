@@ -1,6 +1,10 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
+using Emgu.CV;
+using Emgu.CV.Structure;
 using Xunit;
 
 namespace melreBex.Tests
@@ -99,6 +103,61 @@ namespace melreBex.Tests
 			finally
 			{
 				form.Close();
+			}
+		}
+
+		static object Call(object target, string name, params object[] args)
+		{
+			return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+		}
+
+		[Fact]
+		public void ColorTableShowsEqualValuesAndIgnoresClicksOnCellsWithoutPixels()
+		{
+			using (ColorTableView table = new ColorTableView())
+			{
+				// an all-zero grid is the lowest value: blue, and white in grey
+				table.SetData(new[] { new double[] { 0, 0 }, new double[] { 0, 0 } });
+				foreach (bool normalized in new[] { true, false })
+				{
+					table.NormalizeZeroOne = normalized;
+					FieldInfo colors = typeof(ColorTableView).GetField("colorValue", BindingFlags.NonPublic | BindingFlags.Instance);
+					FieldInfo grays = typeof(ColorTableView).GetField("grayScaleValue", BindingFlags.NonPublic | BindingFlags.Instance);
+					Assert.Equal(Color.Blue.ToArgb(), ((Color[][])colors.GetValue(table))[1][1].ToArgb());
+					Assert.Equal(Color.White.ToArgb(), ((Color[][])grays.GetValue(table))[1][1].ToArgb());
+				}
+				// more columns than the control is pixels wide: a click shows no value
+				table.SetData(new[] { new double[table.Width + 1] });
+				Call(table, "ColorTableView_Click", table, EventArgs.Empty);
+			}
+		}
+
+		[Fact]
+		public void MiddleButtonOpensTheSaveMenuWithoutPaintingOrSegmenting()
+		{
+			Image<Bgr, byte> photo = new Image<Bgr, byte>(80, 60);
+			photo.SetValue(120);
+			SegmentationViewer viewer = new SegmentationViewer(photo);
+			try
+			{
+				viewer.Show();
+				// a left stroke paints the foreground colour, and its release segments the photo
+				foreach (string what in new[] { "MouseDown", "MouseMove", "MouseUp" })
+					Call(viewer, "ImageBox_" + what, viewer.ImageBox, new MouseEventArgs(MouseButtons.Left, 1, what == "MouseDown" ? 5 : 15, 5, 0));
+				Image<Bgr, byte> segmented = viewer.drawimage;
+				// a middle press, a move and the release
+				foreach (string what in new[] { "MouseDown", "MouseMove", "MouseUp" })
+					Call(viewer, "ImageBox_" + what, viewer.ImageBox, new MouseEventArgs(MouseButtons.Middle, 1, what == "MouseDown" ? 40 : 60, 45, 0));
+				viewer.ContextMenuStrip.Close();
+				Image<Bgr, byte> layer = (Image<Bgr, byte>)typeof(SegmentationViewer)
+					.GetField("layer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewer);
+				Assert.Equal(new Bgr(255, 255, 255), layer[5, 10]);
+				Assert.Equal(new Bgr(0, 0, 0), layer[45, 50]);
+				Assert.Same(segmented, viewer.drawimage);
+			}
+			finally
+			{
+				viewer.Close();
 			}
 		}
 	}

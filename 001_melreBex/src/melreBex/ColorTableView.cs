@@ -149,6 +149,9 @@ namespace melreBex
             // column 3, which holds 23.
             int rowSize = this.Width / columns;
             int colSize = this.Height / rows;
+            // Cells less than a pixel wide or high are not drawn, so there is no cell to show.
+            if (rowSize == 0 || colSize == 0)
+                return;
             int row = mouseY / colSize;
             int col = mouseX / rowSize;
 
@@ -238,11 +241,13 @@ namespace melreBex
                     // rows*colSize pixels.
                     g.FillRectangle(brush, x, y, rowSize, colSize);
                     g.DrawRectangle(linePen, x, y, rowSize, colSize);
+                    brush.Dispose();
                     x += rowSize;
                 }
 
                 y += colSize;
             }
+            linePen.Dispose();
         }
 
         /// <summary>
@@ -275,13 +280,14 @@ namespace melreBex
                 for (int j = 0; j < columns; j++)
                 {
                     double tmpValue;
-                    // In normalized mode the minimum maps to 0 and the maximum to 1. Otherwise
-                    // values are only divided by the maximum, so for the 0..99 sample a value of
-                    // 50 becomes about 0.505.
+                    // In normalized mode the minimum maps to 0 and the maximum to 1, and data
+                    // whose values are all equal maps to 0. Otherwise values are only divided by
+                    // the maximum, so for the 0..99 sample a value of 50 becomes about 0.505; an
+                    // all-zero grid maps to 0.
                     if (normalizeZeroOne)
-                        tmpValue = (data[i][j] - min) / (max - min);
+                        tmpValue = max > min ? (data[i][j] - min) / (max - min) : 0;
                     else
-                        tmpValue = data[i][j] / max;
+                        tmpValue = max != 0 ? data[i][j] / max : 0;
 
                     // Value 0 gives hue 240, which is blue; 0.5 gives 120, which is green; and 1
                     // gives 0, which is red.
@@ -362,9 +368,9 @@ namespace melreBex
                 {
                     double tmpValue;
                     if (normalizeZeroOne)
-                        tmpValue = (data[i][j] - min) / (max - min);
+                        tmpValue = max > min ? (data[i][j] - min) / (max - min) : 0;
                     else
-                        tmpValue = data[i][j] / max;
+                        tmpValue = max != 0 ? data[i][j] / max : 0;
 
                     // For example, tmpValue 0.25 gives (int)(0.75*255) = 191. The clamp catches
                     // results outside 0..255 when values fall outside the 0 to 1 range in

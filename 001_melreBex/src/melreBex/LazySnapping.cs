@@ -132,19 +132,31 @@ namespace melreBex
 
                 }
             }
-            var image2 = (image.Copy() as Image<Bgr, byte>).Convert<Bgr, double>();
-            var image3 = image.CopyBlank().Convert<Bgr, double>();
+            var copy = image.Copy() as Image<Bgr, byte>;
+            var image2 = copy.Convert<Bgr, double>();
+            var blank = image.CopyBlank();
+            var image3 = blank.Convert<Bgr, double>();
             image3.SetValue(1.0);
             // The layer's gray conversion is nonzero exactly on painted pixels, so those get
             // factor 0.5 and all others keep 1.0.
-            image3.SetValue(0.5, foregroundlayer.Convert<Gray, byte>());
+            var mask = foregroundlayer.Convert<Gray, byte>();
+            image3.SetValue(0.5, mask);
             // Foreground pixels become half original plus half tint: an original (B,G,R) of
             // (200,100,50) gives (164,50,152.5) before conversion to bytes. Background pixels stay
             // unchanged because the tint layer is zero there.
-            var image4 = (image2.Mul(image3) + foregroundlayer.Convert<Bgr, double>() * 0.5);
+            var product = image2.Mul(image3);
+            var tint = foregroundlayer.Convert<Bgr, double>();
+            var halftint = tint * 0.5;
+            var image4 = (product + halftint);
             var image5 = image4.Convert<Bgr, byte>();
             // Only image5 is returned and the caller owns it; every intermediate image is disposed
             // here.
+            copy.Dispose();
+            blank.Dispose();
+            mask.Dispose();
+            product.Dispose();
+            tint.Dispose();
+            halftint.Dispose();
             image2.Dispose();
             image3.Dispose();
             boundarylayer.Dispose();

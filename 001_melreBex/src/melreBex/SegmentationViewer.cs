@@ -69,7 +69,7 @@ namespace melreBex
         Bgr drawColor;
 
         /// <summary>
-        /// True from mouse down to mouse up; mouse moves draw only while it is set.
+        /// True from a left or right mouse down to mouse up; mouse moves draw only while it is set.
         /// </summary>
         bool brushMode;
         /// <summary>
@@ -159,7 +159,8 @@ namespace melreBex
         {
             // Drawing starts from the press point, so the first move draws from there.
             lastPt = e.Location;
-            brushMode = true;
+            // The middle button only opens the save menu; it draws no stroke.
+            brushMode = e.Button != MouseButtons.Middle;
             if (e.Button == MouseButtons.Left)
             {
                 drawColor = LazySnapping.fcolor;
@@ -203,6 +204,8 @@ namespace melreBex
         }
         protected void ImageBox_MouseUp(object sender, MouseEventArgs e)
         {
+            if (!brushMode)
+                return;
             brushMode = false;
             // Segmentation runs once per stroke, on release, and its result becomes the display.
             drawimage = lazysnapper.Segment(layer);
