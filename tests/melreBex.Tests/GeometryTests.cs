@@ -204,6 +204,39 @@ namespace melreBex.Tests
 			}
 		}
 
+		static PolyProxy Rect(int x1, int y1, int x2, int y2)
+		{
+			Point2[] pts = { new Point2(new Vector2d(x1, y1)), new Point2(new Vector2d(x2, y1)), new Point2(new Vector2d(x2, y2)), new Point2(new Vector2d(x1, y2)) };
+			PolyProxy box = new PolyProxy(pts, new Point3[0]);
+			box.AddPolygon(new Polygon(pts));
+			return box;
+		}
+
+		[Fact]
+		public void RedundancyRemoverDropsTheSliceShowingMostlyOtherLabels()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator im = ProgramDriver.Open(form, ProgramDriver.WritePhoto(false));
+				// the old box's label 1 fills its columns x < 470, 500..504 and 570..579, beyond the photo's height of 480
+				int[,] labels = new int[480, 640];
+				for (int y = 100; y < 200; y++)
+					for (int x = 300; x < 580; x++)
+						labels[y, x] = x < 470 || (x >= 500 && x < 505) || x >= 570 ? 1 : 0;
+				PolyProxy old = Rect(300, 100, 620, 200);
+				old.txtquads = new List<Polygon> { new Polygon { textureindex = 1 } };
+				PolyProxy a = Rect(300, 100, 470, 200), b = Rect(500, 100, 560, 110), c = Rect(570, 100, 610, 105);
+				// b shows 50 labelled texels and 550 others, c 50 and 150: a third, above the limit of a fifth
+				im.RedundancyBoxRemover(old, new List<PolyProxy> { a, b, c }, labels, new List<Shape2D>());
+				Assert.Equal(new[] { a, c }, im.GetFinalBoxes());
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
+
 		[Fact]
 		public void RotationInverseAndAxisAngleRoundTrip()
 		{

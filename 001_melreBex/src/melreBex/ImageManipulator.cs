@@ -215,14 +215,14 @@ namespace melreBex
 				foreach (Polygon poly in box.polygons)
 					polygonexist[poly.index] = false;
 
-				int width = labels.GetLength(0);
-				int height = labels.GetLength(1);
+				int width = labels.GetLength(1);
+				int height = labels.GetLength(0);
 
 				for (int x = x1; x < x2; x++)
 				{
 					for (int y = y1; y < y2; y++)
 					{
-						if (x < 0 || y < 0 || x >= width || y >= height || null == labelpolygons[x - startx, y - starty])
+						if (x < 0 || y < 0 || x >= width || y >= height)
 							continue;
 						Vector2d p = new Vector2d(x, y);
 						bool isinbox = false;
@@ -238,6 +238,8 @@ namespace melreBex
 						int label = labels[y, x];
 						if (labellist.Contains(label))
 						{
+							if (null == labelpolygons[x - startx, y - starty])
+								continue;
 							bool invisible = false;
 							foreach (int polyindex in labelpolygons[x - startx, y - starty])
 							{
@@ -259,7 +261,7 @@ namespace melreBex
 				node.removable = false;
 				if (num_visiblelabels < 100 && num_removedlabels > 100)
 				{
-					if ((double)num_visiblelabels / (double)node.nemptytexels < 0.2)
+					if ((double)num_visiblelabels / (double)num_removedlabels < 0.2)
 						node.removable = true;
 				}
 			}
