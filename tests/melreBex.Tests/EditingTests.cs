@@ -183,6 +183,26 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void AligningInTheRoomBringsTheCuboidBackThroughTheWall()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				PolyProxy cuboid = Hover(form, img, Top);
+				// half a metre through the wall x = 0
+				ImageManipulator.TruelyDeformProxy(cuboid, Matrix4d.TranslationMatrix(new Vector3d(-1.5, 0, 0)), new Vector3d(), 1);
+				Vector3d[] before = Points(cuboid);
+				img.AlignBoxInRoom(cuboid);
+				AssertMovedBy(before, cuboid, new Vector3d(0.5, 0, 0));
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
+
+		[Fact]
 		public void StretchingPropagatesToTheCopysTopUnlessTheCopyIsFixed()
 		{
 			FormMain form = ProgramDriver.Start();

@@ -256,7 +256,7 @@ namespace melreBex
 
 			if(mindx != 0 || mindy != 0 || mindz != 0 )
 			{
-				Matrix4d transform = Matrix4d.TranslationMatrix(new Vector3d(mindx, mindy, mindz));
+				Matrix4d transform = Matrix4d.TranslationMatrix(-(vec100*mindx + vec010*mindy + vec001*mindz));
 				DeformSelectedProxy(transform, TransformStyle.Translation);
 			}
 		}
