@@ -203,6 +203,32 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void PlanarRefitKeepsTheJointPartner()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				PolyProxy cuboid = Hover(form, img, Top);
+				PolyProxy partner = (PolyProxy)cuboid.Clone();
+				cuboid.jointproxy = partner;
+				partner.jointproxy = cuboid;
+				cuboid.isjointhoster = true;
+				cuboid.jointline = cuboid.polygons[1].linesegments[0];
+				partner.jointline = partner.polygons[1].linesegments[0];
+				img.RefitPlanar();
+				PolyProxy quad = img.CurrentSelectedObject;
+				Assert.NotSame(cuboid, quad);
+				Assert.Same(partner, quad.jointproxy);
+				Assert.Same(quad, partner.jointproxy);
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
+
+		[Fact]
 		public void StretchingPropagatesToTheCopysTopUnlessTheCopyIsFixed()
 		{
 			FormMain form = ProgramDriver.Start();

@@ -734,6 +734,7 @@ namespace melreBex
             if (selectedhull == null || selectedlinesegment == null) return;
             int lineidx = selectedhull.linesegments.IndexOf(selectedlinesegment);
             PolyProxy sel = FitBox(selectedhull, lineidx);
+            if (sel == null) return;
             FinalizeProxy(sel);
             sel.srcenclosingtxtquad = GetPointsEnclosingQuad(sel.points);
             int idx = alignedhulls.IndexOf(selectedhull);
@@ -768,7 +769,7 @@ namespace melreBex
             apxy.MakePlanarQuad();
             if (selectedproxy.jointproxy != null)
             {
-                apxy.jointproxy = selectedproxy;
+                apxy.jointproxy = selectedproxy.jointproxy;
                 selectedproxy.jointproxy.jointproxy = apxy;
                 apxy.isjointhoster = selectedproxy.isjointhoster;
                 int pidx = selpoly.points.IndexOf(selectedproxy.jointline.u);
