@@ -542,6 +542,7 @@ namespace melreBex
             Image<Bgra, byte> faceimg = new Image<Bgra, byte>(filename);
             uint[] text = new uint[1];
             CreateGLTxture(faceimg, text);
+            faceimg.Dispose();
             foreach (var proxy in selectedproxies)
             {
                 var relprox = GetAllBroProxies(proxy);

@@ -504,114 +504,115 @@ namespace melreBex
 				Program.OutputText("Failed to read room configuration file, not exist...", true);
 				return false;
 			}
-			System.IO.StreamReader f_room = new System.IO.StreamReader(filename);
-			char[] deli = { ' ', '\t' };
-			string line = "";
-			string[] tokens;
-			int proxyindex = 0;
-			int index = -1;
-			line = f_room.ReadLine();
-			tokens = line.Split(deli);
-			bool peeked = false;
-			if (tokens.Length == 1)
+			using (System.IO.StreamReader f_room = new System.IO.StreamReader(filename))
 			{
-				peeked = true;
-				finalized = tokens[0] == "true";
-			}
-			while (f_room.Peek() > -1)
-			{
-				if (peeked)
+				char[] deli = { ' ', '\t' };
+				string line = "";
+				string[] tokens;
+				int proxyindex = 0;
+				int index = -1;
+				line = f_room.ReadLine();
+				tokens = line.Split(deli);
+				bool peeked = false;
+				if (tokens.Length == 1)
 				{
-					line = f_room.ReadLine();
-					tokens = line.Split(deli);
-				}
-				else
 					peeked = true;
-
-				if (tokens[0] == "#")
-				{
-					int num_objects = int.Parse(tokens[1]);
-					int pindex = int.Parse(tokens[2]);
-					List<PolyProxy> objectslist = new List<PolyProxy>();
-					for (int i = 0; i < num_objects; i++)
-					{
-						int indexinfile = int.Parse(tokens[3 + i]);
-						objectslist.Add(polyproxies[indexinfile - 1]);
-					}
-					polyproxies[pindex - 1].onobjects = objectslist;
+					finalized = tokens[0] == "true";
 				}
-				else if (tokens[0] == "Joint")
+				while (f_room.Peek() > -1)
 				{
-					int proxy1index = int.Parse(tokens[1]);
-					int proxy2index = int.Parse(tokens[2]);
-					int polyindex1 = int.Parse(tokens[3]);
-					int linesegindex1 = int.Parse(tokens[4]);
-					int polyindex2 = int.Parse(tokens[5]);
-					int linesegindex2 = int.Parse(tokens[6]);
-					PolyProxy proxy1 = polyproxies[proxy1index], proxy2 = polyproxies[proxy2index];
-					proxy1.jointproxy = proxy2;
-					proxy2.jointproxy = proxy1;
-					proxy1.isjointhoster = true;
-					proxy2.isjointhoster = false;
-					proxy1.jointline = proxy1.polygons[polyindex1].linesegments[linesegindex1];
-					proxy2.jointline = proxy2.polygons[polyindex2].linesegments[linesegindex2];
-					proxy2.type = proxy1.type = ProxyType.JOINTBOX;
-				}
-				else
-				{
-					int num_p = int.Parse(tokens[0]);
-					double depth = 0;
-					if (tokens.Length > 1)
-						depth = double.Parse(tokens[1]);
-					if (tokens.Length > 2)
-						index = int.Parse(tokens[2]);
-					List<Point2> points = new List<Point2>();
-					List<Point3> points3 = new List<Point3>();
-					line = f_room.ReadLine();
-					tokens = line.Split(deli);
-					for (int i = 0, j = 0; i < num_p; i++, j += 2)
+					if (peeked)
 					{
-						double x = double.Parse(tokens[j]);
-						double y = double.Parse(tokens[j + 1]);
-						Point2 p = new Point2(new Vector2d(x, y));
-						points.Add(p);
-					}
-					line = f_room.ReadLine();
-					tokens = line.Split(deli);
-					for (int i = 0, j = 0; i < num_p; i++, j += 3)
-					{
-						double x = double.Parse(tokens[j]);
-						double y = double.Parse(tokens[j + 1]);
-						double z = double.Parse(tokens[j + 2]);
-						Point3 p = new Point3(new Vector3d(x, y, z));
-						points3.Add(p);
-					}
-					PolyProxy box = new PolyProxy(points, points3);
-					box.depth = depth;
-					box.segindex = index;
-					if (!box.MakeBox())
-					{
-						if (!box.MakePlanarQuad())
-							Program.OutputText("@ReadRoomConf::unknow proxy type!", true);
-					}
-					if (proxyindex == 0)
-					{
-						roomlayout = new RoomLayout(box);
-						roomlayout.viewportheight = imgheight;
-						roomlayout.viewportwidth = imgwidth;
-						roomlayout.CreateCalibratingLines();
+						line = f_room.ReadLine();
+						tokens = line.Split(deli);
 					}
 					else
-						polyproxies.Add(box);
+						peeked = true;
 
+					if (tokens[0] == "#")
+					{
+						int num_objects = int.Parse(tokens[1]);
+						int pindex = int.Parse(tokens[2]);
+						List<PolyProxy> objectslist = new List<PolyProxy>();
+						for (int i = 0; i < num_objects; i++)
+						{
+							int indexinfile = int.Parse(tokens[3 + i]);
+							objectslist.Add(polyproxies[indexinfile - 1]);
+						}
+						polyproxies[pindex - 1].onobjects = objectslist;
+					}
+					else if (tokens[0] == "Joint")
+					{
+						int proxy1index = int.Parse(tokens[1]);
+						int proxy2index = int.Parse(tokens[2]);
+						int polyindex1 = int.Parse(tokens[3]);
+						int linesegindex1 = int.Parse(tokens[4]);
+						int polyindex2 = int.Parse(tokens[5]);
+						int linesegindex2 = int.Parse(tokens[6]);
+						PolyProxy proxy1 = polyproxies[proxy1index], proxy2 = polyproxies[proxy2index];
+						proxy1.jointproxy = proxy2;
+						proxy2.jointproxy = proxy1;
+						proxy1.isjointhoster = true;
+						proxy2.isjointhoster = false;
+						proxy1.jointline = proxy1.polygons[polyindex1].linesegments[linesegindex1];
+						proxy2.jointline = proxy2.polygons[polyindex2].linesegments[linesegindex2];
+						proxy2.type = proxy1.type = ProxyType.JOINTBOX;
+					}
+					else
+					{
+						int num_p = int.Parse(tokens[0]);
+						double depth = 0;
+						if (tokens.Length > 1)
+							depth = double.Parse(tokens[1]);
+						if (tokens.Length > 2)
+							index = int.Parse(tokens[2]);
+						List<Point2> points = new List<Point2>();
+						List<Point3> points3 = new List<Point3>();
+						line = f_room.ReadLine();
+						tokens = line.Split(deli);
+						for (int i = 0, j = 0; i < num_p; i++, j += 2)
+						{
+							double x = double.Parse(tokens[j]);
+							double y = double.Parse(tokens[j + 1]);
+							Point2 p = new Point2(new Vector2d(x, y));
+							points.Add(p);
+						}
+						line = f_room.ReadLine();
+						tokens = line.Split(deli);
+						for (int i = 0, j = 0; i < num_p; i++, j += 3)
+						{
+							double x = double.Parse(tokens[j]);
+							double y = double.Parse(tokens[j + 1]);
+							double z = double.Parse(tokens[j + 2]);
+							Point3 p = new Point3(new Vector3d(x, y, z));
+							points3.Add(p);
+						}
+						PolyProxy box = new PolyProxy(points, points3);
+						box.depth = depth;
+						box.segindex = index;
+						if (!box.MakeBox())
+						{
+							if (!box.MakePlanarQuad())
+								Program.OutputText("@ReadRoomConf::unknow proxy type!", true);
+						}
+						if (proxyindex == 0)
+						{
+							roomlayout = new RoomLayout(box);
+							roomlayout.viewportheight = imgheight;
+							roomlayout.viewportwidth = imgwidth;
+							roomlayout.CreateCalibratingLines();
+						}
+						else
+							polyproxies.Add(box);
+
+					}
+
+					proxyindex++;
 				}
-
-				proxyindex++;
+				AssignProxyIndex();
+				has3dobjects = (polyproxies.Count > 0);
+				RenderSolidProxies = false;
 			}
-			AssignProxyIndex();
-			has3dobjects = (polyproxies.Count > 0);
-			RenderSolidProxies = false;
-			f_room.Close();
 			return true;
 		}
 
@@ -628,11 +629,7 @@ namespace melreBex
 
 		public void SaveObjectsAndTextures()
 		{
-			string filename = imagename;
-			int fn = filename.LastIndexOf("\\");
-			int ln = filename.Length - fn - 1;
-			string shortfilename = filename.Substring(fn + 1, ln);
-			string dir = "D:\\Project\\TorteVan\\Code_Data\\data\\Results\\" + shortfilename;
+			string dir = imagename;
 			string roomfilename = dir + "_room_";
 			string proxyfilename = dir + "_proxy_";
 			int i = 0;
@@ -754,32 +751,33 @@ namespace melreBex
 				Program.OutputText("- failed to read texture coordinates file, not exist...", true);
 				return false;
 			}
-			System.IO.StreamReader f_in = new System.IO.StreamReader(filename);
-			char[] deli = { ' ', '\t' };
-			string line = "";
-			string[] tokens;
-			int proxyindex = 0;
-			while (f_in.Peek() > -1)
+			using (System.IO.StreamReader f_in = new System.IO.StreamReader(filename))
 			{
-				List<Point2> points = new List<Point2>();
-				List<Point3> points3 = new List<Point3>();
-				line = f_in.ReadLine();
-				tokens = line.Split(deli);
-				PolyProxy pr=null;
-				if (proxyindex == 0)
-					pr = roomlayout.box;
-				else
-					pr = polyproxies[proxyindex - 1];
-				int num_p = pr.points.Count;
-				for (int i = 0, j = 0; i < num_p; i++, j += 2)
+				char[] deli = { ' ', '\t' };
+				string line = "";
+				string[] tokens;
+				int proxyindex = 0;
+				while (f_in.Peek() > -1)
 				{
-					double xcoord = double.Parse(tokens[j]);
-					double ycoord = double.Parse(tokens[j + 1]);
-					pr.points[i].texcoord = new Vector2d(xcoord, ycoord);
+					List<Point2> points = new List<Point2>();
+					List<Point3> points3 = new List<Point3>();
+					line = f_in.ReadLine();
+					tokens = line.Split(deli);
+					PolyProxy pr=null;
+					if (proxyindex == 0)
+						pr = roomlayout.box;
+					else
+						pr = polyproxies[proxyindex - 1];
+					int num_p = pr.points.Count;
+					for (int i = 0, j = 0; i < num_p; i++, j += 2)
+					{
+						double xcoord = double.Parse(tokens[j]);
+						double ycoord = double.Parse(tokens[j + 1]);
+						pr.points[i].texcoord = new Vector2d(xcoord, ycoord);
+					}
+					proxyindex++;
 				}
-				proxyindex++;
 			}
-			f_in.Close();
 			return true;
 		}
 
