@@ -629,7 +629,11 @@ namespace melreBex
 
 		public void SaveObjectsAndTextures()
 		{
-			string dir = imagename;
+			string filename = imagename;
+			int fn = filename.LastIndexOf("\\");
+			int ln = filename.Length - fn - 1;
+			string shortfilename = filename.Substring(fn + 1, ln);
+			string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filename), shortfilename);
 			string roomfilename = dir + "_room_";
 			string proxyfilename = dir + "_proxy_";
 			int i = 0;
