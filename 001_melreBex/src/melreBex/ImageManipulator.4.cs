@@ -24,6 +24,11 @@ namespace melreBex{
 			
 			//get proper linesegments
 			switch(attachindex){
+				case 0:
+				case 1:
+					foreach(LineSegment seg in hull.linesegments){ if(seg.vanishingindex==0){ uv_segs.Add(seg);} }
+					foreach(LineSegment seg in hull.linesegments){ if(seg.vanishingindex==1){ uw_segs.Add(seg);} }
+					break;
 				case 2:
 				case 4:
 					foreach(LineSegment seg in hull.linesegments){ if(seg.vanishingindex==0){ uv_segs.Add(seg);} }
@@ -284,7 +289,7 @@ namespace melreBex{
 				}
 				err+= disti;
 			}
-			return err/contour.Count+res/8;
+			return err/8+res/contour.Count;
 		}
 		
 		public int FindShape2DAttachIndex(Shape2D shape){
@@ -391,13 +396,15 @@ namespace melreBex{
 				    for(int i=0;i<4;i++){
 				    	int idi=kp0+da4[i];
 				    	int idj=kp1+db4[i];
-				        if(idi>=0&&idi<rows&&idj>=0&&idj<cols && visited[idi,idj]){
+				        if(idi>=0&&idi<rows&&idj>=0&&idj<cols){
 				            int id=idi;
 				            int jd=idj;
-				            Vector2d toadd=bbmimage[id,jd];
-				            if(bbmimage[kp0,kp1].Dot(toadd)<0) bbmimage[kp0,kp1]-=toadd;
-				            else bbmimage[kp0,kp1]+=toadd;
-				            numadj++;
+				            if(visited[id,jd]){
+				                Vector2d toadd=bbmimage[id,jd];
+				                if(bbmimage[kp0,kp1].Dot(toadd)<0) bbmimage[kp0,kp1]-=toadd;
+				                else bbmimage[kp0,kp1]+=toadd;
+				                numadj++;
+				            }
 				            if(!visited[id,jd]){
 				                q.Enqueue(new Point(id,jd));
 				            }
@@ -598,7 +605,7 @@ namespace melreBex{
 					
 					}
 					else{
-						res[i,j]=image[i,j];
+						res[i,j]=src[i,j];
 					}
 				}
 			}
