@@ -26,6 +26,10 @@ namespace melreBex
                 resultimage = image.CopyBlank();
                 CopyImgRoomTxtRegions(image, resultimage);
             }
+            else
+            {
+                resultimage = imlayer.Copy();
+            }
 
             FindProxiesDepth();
 
@@ -152,6 +156,7 @@ namespace melreBex
                             }
                         }
                     }
+                    warpImg.Dispose();
                 }
             }
            
@@ -306,6 +311,8 @@ namespace melreBex
                         }
                     }
                 }
+                warpmask.Dispose();
+                warpImg.Dispose();
                 
 
                 curpoly.H = null;
