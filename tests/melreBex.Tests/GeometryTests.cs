@@ -73,6 +73,13 @@ namespace melreBex.Tests
 			LineSegment l2 = new LineSegment(new Point2(new Vector2d(4, 0)), new Point2(new Vector2d(3, 1)));
 			Assert.Equal(p, ImageManipulator.FindLinesIntersectPoint(l1, l2));
 			Assert.Equal(Vector2d.Zero, ImageManipulator.GetIntersectPoint(new Vector2d(0, 1), new Vector2d(1, 2), new Vector2d(5, 0), new Vector2d(7, 2)));
+
+			// a line across a square, parallel to two of its sides, meets only the other two
+			Vector2d[] square = { new Vector2d(0, 0), new Vector2d(4, 0), new Vector2d(4, 4), new Vector2d(0, 4) };
+			int[] sides;
+			Assert.Equal(new[] { new Vector2d(4, 1), new Vector2d(0, 1) }, IntersectionHelper.LinePolygonIntersection(new Vector2d(-1, 1), new Vector2d(1, 0), square, out sides));
+			Assert.Equal(new[] { 1, 3 }, sides);
+			Assert.Equal(new[] { new Vector2d(3, 0), new Vector2d(3, 4) }, IntersectionHelper.LinePolygonIntersection(new Vector2d(3, 5), new Vector2d(3, 6), square));
 		}
 
 		[Fact]

@@ -85,6 +85,11 @@ namespace melreBex
             MyGeometry.Vector3d m = l3.Cross(l4);
 
             MyGeometry.Vector3d inter = l.Cross(m);
+            if (inter.z == 0)
+            {
+                interpt = MyGeometry.Vector2d.Zero;
+                return false;
+            }
             interpt = inter.HomogenousNormalize().ToVector2d();
 
             double ratio = (interpt - sp1).Dot((sp2 - sp1).Normalize());
