@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using MyGeometry;
 using Xunit;
@@ -42,6 +44,11 @@ namespace melreBex.Tests
 		static Vector3d[] Points(PolyProxy proxy)
 		{
 			return proxy.points3.Select(p => p.pos).ToArray();
+		}
+
+		static List<PolyProxy> Proxies(ImageManipulator img)
+		{
+			return (List<PolyProxy>)typeof(ImageManipulator).GetField("polyproxies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(img);
 		}
 
 		static void AssertMovedBy(Vector3d[] before, PolyProxy proxy, Vector3d t)
@@ -230,6 +237,48 @@ namespace melreBex.Tests
 				ProgramDriver.Drag(view, MouseButtons.Left, top, new Point(top.X, top.Y - 30));
 				Assert.True(cuboid.points3[4].pos.z > 0.75 + dz + 0.1);
 				AssertMovedBy(before, copy, new Vector3d());
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
+
+		[Fact]
+		public void StretchingIsMirroredToASymmetricCopyButNotToAFixedOne()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				ImageView view = form.GetimageView();
+				PolyProxy cuboid = Hover(form, img, Top);
+				// two copies, one beside the cuboid in y and fixed, one behind it in x
+				int n = Proxies(img).Count;
+				img.CopySelected();
+				img.CopySelected();
+				PolyProxy[] copies = Proxies(img).Skip(n).ToArray();
+				ImageManipulator.TruelyDeformProxy(copies[0], Matrix4d.TranslationMatrix(new Vector3d(0, 1.6, 0)), new Vector3d(), 1);
+				ImageManipulator.TruelyDeformProxy(copies[1], Matrix4d.TranslationMatrix(new Vector3d(-0.9, 0, 0)), new Vector3d(), 1);
+				foreach (PolyProxy copy in copies)
+					img.UpdateProxy(copy);
+				copies[0].isfixed = true;
+				img.CreateNonLocalEditor();
+				img.selectedproxies.Clear();
+				img.selectedproxies.AddRange(new[] { cuboid, copies[0], copies[1] });
+				img.AssignSymmetry();
+				Vector3d[] before = Points(copies[0]);
+
+				// the front face (x = 1.8) pulled out; the copy behind, mirrored about x = 0.95, grows back
+				Point handle = Inside(cuboid.polygons[5], 0);
+				Hover(form, img, handle);
+				ProgramDriver.KeyDown(form, Keys.A);
+				ProgramDriver.Mouse(view, "Move", MouseButtons.None, handle.X, handle.Y);
+				ProgramDriver.Drag(view, MouseButtons.Left, handle, new Point(handle.X, handle.Y + 30));
+				double front = cuboid.points3.Max(p => p.pos.x);
+				Assert.True(front > 1.9);
+				Assert.Equal(1.9 - front, copies[1].points3.Min(p => p.pos.x), 6);
+				AssertMovedBy(before, copies[0], new Vector3d());
 			}
 			finally
 			{

@@ -216,7 +216,7 @@ namespace melreBex
 			}
 
 			foreach (PolyProxy prxy in proxies) {
-				if (prxy.isfixed) Optimize(prxy);
+				if (!fixedproxies.Contains(prxy)) Optimize(prxy);
 			}
 		}
 
@@ -392,6 +392,7 @@ namespace melreBex
 				g3 = FindClosestUnhandledProxyGroup(handledpxgrps);
 				if (g3 == null) return;
 				PropagateGroup(g3, null);
+				handledpxgrps.Add(g3);
 			}
 		}
 
@@ -749,6 +750,7 @@ namespace melreBex
 
 		private void FindRelations()
 		{
+			numpolygons = 0;
 			polygroups = new List<PolygonGroup>();
 			foreach (PolyProxy px in proxies) {
 				foreach (Polygon p in px.polygons) {
@@ -901,7 +903,7 @@ namespace melreBex
 			List<Symmetry> syms = p.symmelements;
 			int i = 0;
 			foreach (Polygon plg in p.mirrorsymmetries) {
-				if (plg.visited) continue;
+				if (plg.visited) { i++; continue; }
 				Symmetry s = syms[i];
 				foreach (Point3 pnt in p.points3) {
 					pnt.symmpoints[i].pos = ImageManipulator.GetMirrorSymmetryPoint(pnt.pos, s.axis, s.center);
