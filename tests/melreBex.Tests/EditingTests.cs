@@ -285,5 +285,34 @@ namespace melreBex.Tests
 				form.Close();
 			}
 		}
+
+		[Fact]
+		public void EnclosingBoxLayersRunFromTheFirstCopy()
+		{
+			FormMain form = ProgramDriver.Start();
+			try
+			{
+				ImageManipulator img = ProgramDriver.Open(form, ProgramDriver.WritePhoto(true));
+				PolyProxy cuboid = Hover(form, img, Top);
+				// a copy next to the cuboid along the box's first axis (world -y, so the copy comes first), 2 cm off along its second
+				img.CopySelected();
+				PolyProxy copy = Proxies(img).Last();
+				ImageManipulator.TruelyDeformProxy(copy, Matrix4d.TranslationMatrix(new Vector3d(-0.02, 1.2, 0)), new Vector3d(), 1);
+				img.UpdateProxy(copy);
+				img.selectedproxies.Clear();
+				img.selectedproxies.AddRange(new[] { cuboid, copy });
+				img.MakeEnclosingBox();
+
+				RepContainer bigbox = (RepContainer)img.CurrentSelectedObject;
+				List<List<PolyProxy>>[] layers = (List<List<PolyProxy>>[])typeof(RepContainer).GetField("layers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bigbox);
+				Assert.Equal(2, layers[0].Count);
+				Assert.Same(copy, layers[0][0].Single());
+				Assert.Same(cuboid, layers[0][1].Single());
+			}
+			finally
+			{
+				form.Close();
+			}
+		}
 	}
 }

@@ -212,6 +212,26 @@ namespace melreBex.Tests
 		}
 
 		[Fact]
+		public void EachFaceOfABoxIsLinkedToTheFaceAcrossFromIt()
+		{
+			Point2[] pts = new Point2[8];
+			Point3[] pts3 = new Point3[8];
+			for (int i = 0; i < 8; i++)
+			{
+				Vector3d p = new Vector3d(i % 4 < 2 ? 2 : 0, i % 4 == 1 || i % 4 == 2 ? 3 : 0, i < 4 ? 0 : 1);
+				pts[i] = new Point2(p.ToVector2d());
+				pts3[i] = new Point3(p);
+			}
+			PolyProxy box = new PolyProxy(pts, pts3);
+			Assert.True(box.MakeBox());
+			foreach (Polygon face in box.polygons)
+			{
+				Assert.Same(face, face.opposite.opposite);
+				Assert.Equal(-1, face.normal.Dot(face.opposite.normal), 9);
+			}
+		}
+
+		[Fact]
 		public void RotationInverseAndAxisAngleRoundTrip()
 		{
 			Vector3d axis = new Vector3d(1, 2, 2).Normalize();

@@ -439,7 +439,7 @@ namespace melreBex
             polygons[0].opposite = polygons[1];
             polygons[1].opposite = polygons[0];
 
-            polygons[2].opposite = polygons[3];
+            polygons[2].opposite = polygons[4];
             polygons[4].opposite = polygons[2];
 
             polygons[3].opposite = polygons[5];
@@ -602,14 +602,15 @@ namespace melreBex
                 nz = new Vector3d() - nz;
 
             xlen /= 2.0; ylen /= 2.0; zlen /= 2.0;
-            box.points3[0].pos = c + new Vector3d(xlen, -ylen, -zlen);
-            box.points3[1].pos = c + new Vector3d(xlen, ylen, -zlen);
-            box.points3[2].pos = c + new Vector3d(-xlen, ylen, -zlen);
-            box.points3[3].pos = c + new Vector3d(-xlen, -ylen, -zlen);
-            box.points3[4].pos = c + new Vector3d(xlen, -ylen, zlen);
-            box.points3[5].pos = c + new Vector3d(xlen, ylen, zlen);
-            box.points3[6].pos = c + new Vector3d(-xlen, ylen, zlen);
-            box.points3[7].pos = c + new Vector3d(-xlen, -ylen, zlen);
+            Matrix3d R = new Matrix3d(nx, ny, nz);
+            box.points3[0].pos = c + R * new Vector3d(xlen, -ylen, -zlen);
+            box.points3[1].pos = c + R * new Vector3d(xlen, ylen, -zlen);
+            box.points3[2].pos = c + R * new Vector3d(-xlen, ylen, -zlen);
+            box.points3[3].pos = c + R * new Vector3d(-xlen, -ylen, -zlen);
+            box.points3[4].pos = c + R * new Vector3d(xlen, -ylen, zlen);
+            box.points3[5].pos = c + R * new Vector3d(xlen, ylen, zlen);
+            box.points3[6].pos = c + R * new Vector3d(-xlen, ylen, zlen);
+            box.points3[7].pos = c + R * new Vector3d(-xlen, -ylen, zlen);
         }
 
         public int CompareTo(PolyProxy other)
@@ -667,19 +668,15 @@ namespace melreBex
                 if (minx >= pos.x)
                 {
                     minx = pos.x;
-                    if (miny >= pos.y)
-                    {
-                        miny = pos.y;
-                        if (minz >= pos.z)
-                        {
-                            minz = pos.z;
-                            baseboxobject = px;
-                            cp3 = pos;
-                        }
-                    }
+                    baseboxobject = px;
                 }
+                if (miny >= pos.y)
+                    miny = pos.y;
+                if (minz >= pos.z)
+                    minz = pos.z;
                 id++;
             }
+            cp3 = new Vector3d(minx, miny, minz);
 
             //axes of the baseboxobject
             double[] baselengths = new double[3] { baseboxobject.xlen, baseboxobject.ylen, baseboxobject.zlen };
