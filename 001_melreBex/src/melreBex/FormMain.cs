@@ -123,20 +123,19 @@ namespace melreBex
                 case Keys.F1:
                     this.LoadMesh();
                     break;
-                // F2 and F3 set CurrentMode directly rather than through SetMode, so toolbar
-                // checks, the context menu and the refresh that SetMode performs do not happen
-                // here.
                 case Keys.F2:
-                    this.imageView.CurrentMode = ImageView.EnumOperationMode.Viewing;
+                    this.SetMode(ImageView.EnumOperationMode.Viewing);
                     break;
                 case Keys.F3:
-                    this.imageView.CurrentMode = ImageView.EnumOperationMode.RigidTransformation;
+                    this.SetMode(ImageView.EnumOperationMode.RigidTransformation);
                     break;
             }
         }
 
         private void FormMain_KeyDown(object sender, KeyEventArgs e)
         {
+            // Keys typed while the property grid or the output box has focus are theirs, not shortcuts.
+            if (this.propertyGrid1.ContainsFocus || this.textBoxOutputText.Focused) return;
                     // Ctrl+C and Ctrl+V copy and paste through the view and redraw it.
                     if (e.Control && e.KeyCode == Keys.C)
             {
