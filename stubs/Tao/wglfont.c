@@ -1,5 +1,5 @@
-/* Stand-in for the two Windows calls of ImageView.BuildFont, wglUseFontBitmaps (opengl32) and
-   SelectObject (GDI32.DLL), under GLX. melreBex's App.config maps both DLL names to this library.
+/* Stand-in for the Windows calls of ImageView.BuildFont, wglUseFontBitmaps (opengl32), SelectObject
+   and DeleteObject (GDI32.DLL), under GLX. melreBex's App.config maps both DLL names to this library.
    The glyphs come from an X core font, since the Windows font handle means nothing to X. */
 #include <X11/Xlib.h>
 #include <GL/glx.h>
@@ -12,6 +12,12 @@ void *SelectObject(void *hdc, void *obj)
 	void *old = selected;
 	selected = obj;
 	return old;
+}
+
+/* Deletes the font handle: under Mono it is the System.Drawing font's own, freed when that is disposed. */
+int DeleteObject(void *obj)
+{
+	return 1;
 }
 
 /* Fills the display lists listBase ... listBase+count-1 with the bitmaps of the glyphs first ...

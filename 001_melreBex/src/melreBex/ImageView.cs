@@ -93,6 +93,9 @@ namespace melreBex
 
         [System.Runtime.InteropServices.DllImport("GDI32.DLL", EntryPoint = "SelectObject")]
         public static extern IntPtr SelectObject([System.Runtime.InteropServices.In] IntPtr hDC, [System.Runtime.InteropServices.In] IntPtr font);
+
+        [System.Runtime.InteropServices.DllImport("GDI32.DLL", EntryPoint = "DeleteObject")]
+        public static extern bool DeleteObject([System.Runtime.InteropServices.In] IntPtr hObject);
         private void BuildFont(PaintEventArgs pe)
         {
             IntPtr hdc = pe.Graphics.GetHdc();
@@ -103,13 +106,15 @@ namespace melreBex
             hOldFont = SelectObject(hdc, hFont);
             bool success = wglUseFontBitmaps(hdc, 0, 128, fontBase);
             SelectObject(hdc, hOldFont);
+            DeleteObject(hFont);
+            font.Dispose();
             pe.Graphics.ReleaseHdc(hdc);
             if (success == false)
                 throw new Exception();
         }
         private void ReleaseFont()
         {
-            Gl.glDeleteLists(fontBase, 255);
+            Gl.glDeleteLists(fontBase, 128);
         }
         public uint fontBase = 0;
         private double scaleRatio = 0;
@@ -121,9 +126,16 @@ namespace melreBex
             this.InitializeContexts();
             InitOpenGL();
         }
-        ~ImageView()
+        protected override void Dispose(bool disposing)
         {
-            ReleaseFont();
+            // The lists live in this control's context, which base.Dispose destroys; they go with it
+            // when the window is already gone.
+            if (disposing && initFont && IsHandleCreated)
+            {
+                this.MakeCurrent();
+                ReleaseFont();
+            }
+            base.Dispose(disposing);
         }
 
         private void InitializeComponent()
@@ -171,17 +183,18 @@ namespace melreBex
 
         public void LoadTransformation(string file)
         {
-            System.IO.StreamReader sr = new System.IO.StreamReader(file);
-            char[] sep = {' ', '\t'};
-            string line="";
-            line = sr.ReadLine();
-            string[] tokens = line.Split(sep);
-            double[] array = new double[16];
-            for (int i = 0; i < 16; i++)
-                array[i] = double.Parse(tokens[i]);
-            Matrix4d matrix = new Matrix4d(array);
-            currTransformation = matrix;
-            sr.Close();
+            using (System.IO.StreamReader sr = new System.IO.StreamReader(file))
+            {
+                char[] sep = {' ', '\t'};
+                string line="";
+                line = sr.ReadLine();
+                string[] tokens = line.Split(sep);
+                double[] array = new double[16];
+                for (int i = 0; i < 16; i++)
+                    array[i] = double.Parse(tokens[i]);
+                Matrix4d matrix = new Matrix4d(array);
+                currTransformation = matrix;
+            }
         }
 
         
