@@ -48,6 +48,12 @@ namespace melreBex.Tests
 				ImageManipulator second = ProgramDriver.Open(form, photo);
 				second.SaveRoomConfiguration(name + "_again.txt");
 				Assert.Equal(written, File.ReadAllText(name + "_again.txt"));
+
+				// the room's and proxies' faces are saved beside the photo
+				first.LoadLayeringImage(photo);
+				first.SaveObjectsAndTextures();
+				Assert.True(File.Exists(name + "_room_0.png") && File.Exists(name + "_room_0.ply"));
+				Assert.True(File.Exists(name + "_proxy_0.png") && File.Exists(name + "_proxy_0.ply"));
 			}
 			finally
 			{
