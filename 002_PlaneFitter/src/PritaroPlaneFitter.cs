@@ -1,5 +1,5 @@
 /*
- * Hands caller-owned point and plane buffers straight to Module1.getBestFitPlane, choosing only
+ * Hands caller-owned point and plane buffers straight to BestFit.getBestFitPlane, choosing only
  * the per-point byte size by precision.
  */
 using System;
@@ -20,7 +20,7 @@ namespace PlaneFitter
 		GetFittingPlane(float *points, int n, float *plane)
 		{
 			// The third argument is one point's byte size, three floats: 3 × 4 = 12.
-			Module1.getBestFitPlane((uint) n, (void*) points,
+			BestFit.getBestFitPlane((uint) n, (void*) points,
     			(uint) sizeof(float)*3, 0,
     			0, (void*) plane);
 		}
@@ -28,7 +28,7 @@ namespace PlaneFitter
         unsafe public void GetFittingPlane(double *points, int n, double *plane)
 		{
 			// Same call with doubles, so one point spans 3 × 8 = 24 bytes.
-			Module1.getBestFitPlane((uint) n, (void*) points,
+			BestFit.getBestFitPlane((uint) n, (void*) points,
     			(uint) (sizeof(double)*3), 0,
     			0, (void*) plane);
 		}

@@ -46,8 +46,8 @@ namespace melreBex.Tests
 			double[] plane = { 7, 7, 7, 7 };
 			fixed (double* p = line, q = plane)
 			{
-				Assert.False(Module1.getBestFitPlane(4, p, 24, 0, 0, q));
-				Assert.False(Module1.getBestFitPlane(2, p, 24, 0, 0, q));
+				Assert.False(BestFit.getBestFitPlane(4, p, 24, 0, 0, q));
+				Assert.False(BestFit.getBestFitPlane(2, p, 24, 0, 0, q));
 			}
 			Assert.Equal(new double[] { 7, 7, 7, 7 }, plane);
 		}

@@ -8,7 +8,7 @@ using System;
 
 namespace PlaneFitter
 {
-	public static class Module1
+	public static class BestFit
 	{
 		/// <summary>
 		/// Returns false, leaving plane untouched, when fewer than three points are given or when they
