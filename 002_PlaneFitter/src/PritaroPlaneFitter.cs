@@ -16,26 +16,25 @@ namespace PlaneFitter
 		{
 		}
 
-        unsafe public void 
-		GetFittingPlane(float *points, int n, float *plane)
+        unsafe public void GetFittingPlane(float *points, int n, float *plane)
 		{
 			// The third argument is one point's byte size, three floats: 3 × 4 = 12.
-			BestFit.getBestFitPlane((uint) n, (void*) points,
-    			(uint) sizeof(float)*3, 0,
-    			0, (void*) plane);
+			BestFit.getBestFitPlane((uint) n, points,
+    			sizeof(float)*3, 0,
+    			0, plane);
 		}
 
         unsafe public void GetFittingPlane(double *points, int n, double *plane)
 		{
 			// Same call with doubles, so one point spans 3 × 8 = 24 bytes.
-			BestFit.getBestFitPlane((uint) n, (void*) points,
-    			(uint) (sizeof(double)*3), 0,
-    			0, (void*) plane);
+			BestFit.getBestFitPlane((uint) n, points,
+    			sizeof(double)*3, 0,
+    			0, plane);
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool n)
+		protected virtual void Dispose(bool disposing)
 		{
-			if (n)
+			if (disposing)
 			{
 				this.ReleaseResources();
 			}
