@@ -41,11 +41,11 @@ namespace IsolineSegmentation
 
         public double getValue(double x, double y)
         {
-            double num = x * x;
-            double num2 = num * x;
-            double num3 = y * y;
-            double num4 = num3 * y;
-            return this.a00 + a01 * y + a02 * num3 + a03 * num4 + (a10 + a11 * y + a12 * num3 + a13 * num4) * x + (a20 + a21 * y + a22 * num3 + a23 * num4) * num + (a30 + a31 * y + a32 * num3 + a33 * num4) * num2;
+            double x2 = x * x;
+            double x3 = x2 * x;
+            double y2 = y * y;
+            double y3 = y2 * y;
+            return this.a00 + a01 * y + a02 * y2 + a03 * y3 + (a10 + a11 * y + a12 * y2 + a13 * y3) * x + (a20 + a21 * y + a22 * y2 + a23 * y3) * x2 + (a30 + a31 * y + a32 * y2 + a33 * y3) * x3;
         }
     }
 }

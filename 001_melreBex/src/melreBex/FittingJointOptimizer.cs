@@ -101,12 +101,12 @@ namespace melreBex
 
         public void Init(double[] initial, List<List<MyGeometry.Vector3d>> spacepts, List<List<MyGeometry.Vector2d>> imgpts, List<Pair<int, int>> semanticconstraints, int lefthanded, bool withbox)
         {
-            int num = 0;
+            int numpoints = 0;
             foreach (var item in spacepts)
             {
-                num += item.Count;
+                numpoints += item.Count;
             }
-            multivariate = (num) * 2 + semanticconstraints.Count;
+            multivariate = (numpoints) * 2 + semanticconstraints.Count;
             initialx = initial;
             this.spacepoints = spacepts;
             this.imgpoints = imgpts;

@@ -642,16 +642,16 @@ namespace melreBex
         {
             int index = 0;
             List<List<LineSegment>> newimgobjectlines = new List<List<LineSegment>>();
-            foreach (List<LineSegment> repsositpoint2 in objectimglines)
+            foreach (List<LineSegment> objectlines in objectimglines)
             {
                 if (index >= polyproxies.Count)
                 {
-                    newimgobjectlines.Add(repsositpoint2);
+                    newimgobjectlines.Add(objectlines);
                     continue;
                 }
 
                 Vector2d[] vps = polyproxies[index].vps;
-                List<LineSegment> newrepresents = AlignLineSegments2VPs(repsositpoint2, vps);
+                List<LineSegment> newrepresents = AlignLineSegments2VPs(objectlines, vps);
 
                 newimgobjectlines.Add(newrepresents);
                 index++;

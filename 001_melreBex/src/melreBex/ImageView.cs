@@ -189,10 +189,10 @@ namespace melreBex
                 string line="";
                 line = sr.ReadLine();
                 string[] tokens = line.Split(sep);
-                double[] array = new double[16];
+                double[] elements = new double[16];
                 for (int i = 0; i < 16; i++)
-                    array[i] = double.Parse(tokens[i]);
-                Matrix4d matrix = new Matrix4d(array);
+                    elements[i] = double.Parse(tokens[i]);
+                Matrix4d matrix = new Matrix4d(elements);
                 currTransformation = matrix;
             }
         }

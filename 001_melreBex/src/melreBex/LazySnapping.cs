@@ -133,23 +133,23 @@ namespace melreBex
                 }
             }
             var copy = image.Copy() as Image<Bgr, byte>;
-            var image2 = copy.Convert<Bgr, double>();
+            var original = copy.Convert<Bgr, double>();
             var blank = image.CopyBlank();
-            var image3 = blank.Convert<Bgr, double>();
-            image3.SetValue(1.0);
+            var factors = blank.Convert<Bgr, double>();
+            factors.SetValue(1.0);
             // The layer's gray conversion is nonzero exactly on painted pixels, so those get
             // factor 0.5 and all others keep 1.0.
             var mask = foregroundlayer.Convert<Gray, byte>();
-            image3.SetValue(0.5, mask);
+            factors.SetValue(0.5, mask);
             // Foreground pixels become half original plus half tint: an original (B,G,R) of
             // (200,100,50) gives (164,50,152.5) before conversion to bytes. Background pixels stay
             // unchanged because the tint layer is zero there.
-            var product = image2.Mul(image3);
+            var product = original.Mul(factors);
             var tint = foregroundlayer.Convert<Bgr, double>();
             var halftint = tint * 0.5;
-            var image4 = (product + halftint);
-            var image5 = image4.Convert<Bgr, byte>();
-            // Only image5 is returned and the caller owns it; every intermediate image is disposed
+            var blended = (product + halftint);
+            var result = blended.Convert<Bgr, byte>();
+            // Only result is returned and the caller owns it; every intermediate image is disposed
             // here.
             copy.Dispose();
             blank.Dispose();
@@ -157,12 +157,12 @@ namespace melreBex
             product.Dispose();
             tint.Dispose();
             halftint.Dispose();
-            image2.Dispose();
-            image3.Dispose();
+            original.Dispose();
+            factors.Dispose();
             boundarylayer.Dispose();
             foregroundlayer.Dispose();
-            image4.Dispose();
-            return image5;
+            blended.Dispose();
+            return result;
         }
 
         /// <summary>
@@ -330,11 +330,11 @@ namespace melreBex
                             meancol.Green += col.Green;
                             meancol.Red += col.Red;
                         }
-                        // count2 is at least 1, since every region holds its seed pixel.
-                        int count2 = regions[i].Count;
-                        meancol.Blue /= count2;
-                        meancol.Green /= count2;
-                        meancol.Red /= count2;
+                        // pixelcount is at least 1, since every region holds its seed pixel.
+                        int pixelcount = regions[i].Count;
+                        meancol.Blue /= pixelcount;
+                        meancol.Green /= pixelcount;
+                        meancol.Red /= pixelcount;
                         meancolors[i] = meancol;
                     }
                     // Logs the pixel count against the region count.

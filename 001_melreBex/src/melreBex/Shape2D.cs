@@ -124,14 +124,14 @@ namespace melreBex
         }
         public static bool SameSide(Vector2d p1, Vector2d p2, Vector2d a, Vector2d b)
         {
-            Vector3d ev3 = new Vector3d(a);
-            Vector3d ev3_1 = new Vector3d(b);
-            Vector3d ev3_2 = new Vector3d(p1);
-            Vector3d ev3_3 = new Vector3d(p2);
-            Vector3d ev0 = ev3_1 - ev3;
-            Vector3d ev1 = ev0.Cross(ev3_2 - ev3);
-            Vector3d ev2 = ev0.Cross(ev3_3 - ev3);
-            if (ev1.Dot(ev2) >= 0.0)
+            Vector3d av = new Vector3d(a);
+            Vector3d bv = new Vector3d(b);
+            Vector3d p1v = new Vector3d(p1);
+            Vector3d p2v = new Vector3d(p2);
+            Vector3d ab = bv - av;
+            Vector3d cross1 = ab.Cross(p1v - av);
+            Vector3d cross2 = ab.Cross(p2v - av);
+            if (cross1.Dot(cross2) >= 0.0)
                 return true;
             return false;
         }
