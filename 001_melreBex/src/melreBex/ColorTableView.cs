@@ -144,16 +144,15 @@ namespace melreBex
 
             int rows = data.Length;
             int columns = data[0].Length;
-            // rowSize is the cell width and colSize is the cell height. At the default 291x264
-            // size with the 10x10 sample, a cell is 29x26, and a click at (100,60) gives row 2,
-            // column 3, which holds 23.
-            int rowSize = this.Width / columns;
-            int colSize = this.Height / rows;
+            // At the default 291x264 size with the 10x10 sample, a cell is 29x26, and a click at
+            // (100,60) gives row 2, column 3, which holds 23.
+            int cellWidth = this.Width / columns;
+            int cellHeight = this.Height / rows;
             // Cells less than a pixel wide or high are not drawn, so there is no cell to show.
-            if (rowSize == 0 || colSize == 0)
+            if (cellWidth == 0 || cellHeight == 0)
                 return;
-            int row = mouseY / colSize;
-            int col = mouseX / rowSize;
+            int row = mouseY / cellHeight;
+            int col = mouseX / cellWidth;
 
             // Integer division leaves a strip at the right and bottom edges; a click there, such
             // as x=290 giving column 10, is clamped to the last cell.
@@ -171,8 +170,8 @@ namespace melreBex
             // (116,78) in the example above, and it stays until the mouse leaves the control.
             toolTip.Show(value.ToString("f2"),
                           this,
-                          (col + 1) * rowSize,
-                          (row + 1) * colSize);
+                          (col + 1) * cellWidth,
+                          (row + 1) * cellHeight);
         }
 
         int mouseX = 0;
@@ -200,8 +199,8 @@ namespace melreBex
 
             int rows = data.Length;
             int columns = data[0].Length;
-            int rowSize = this.Width / columns;
-            int colSize = this.Height / rows;
+            int cellWidth = this.Width / columns;
+            int cellHeight = this.Height / rows;
 
             int x = 0, y = 0;
             Graphics g = e.Graphics;
@@ -237,15 +236,15 @@ namespace melreBex
                             break;
                     }
 
-                    // x and y advance by whole cell sizes, so the grid covers columns*rowSize by
-                    // rows*colSize pixels.
-                    g.FillRectangle(brush, x, y, rowSize, colSize);
-                    g.DrawRectangle(linePen, x, y, rowSize, colSize);
+                    // x and y advance by whole cell sizes, so the grid covers columns*cellWidth by
+                    // rows*cellHeight pixels.
+                    g.FillRectangle(brush, x, y, cellWidth, cellHeight);
+                    g.DrawRectangle(linePen, x, y, cellWidth, cellHeight);
                     brush.Dispose();
-                    x += rowSize;
+                    x += cellWidth;
                 }
 
-                y += colSize;
+                y += cellHeight;
             }
             linePen.Dispose();
         }

@@ -579,13 +579,13 @@ namespace melreBex
         {
             if (imageView.ImgManipulator != null)
             {
-                SaveFileDialog openDlg = new SaveFileDialog();
-                openDlg.FileName = "";
-                openDlg.Filter = "Edited Config File (*.txt)|*.txt|All files (*.*)|*.*";
-                DialogResult result = openDlg.ShowDialog(this);
+                SaveFileDialog saveDlg = new SaveFileDialog();
+                saveDlg.FileName = "";
+                saveDlg.Filter = "Edited Config File (*.txt)|*.txt|All files (*.*)|*.*";
+                DialogResult result = saveDlg.ShowDialog(this);
                 if (result == DialogResult.OK)
                 {
-                    imageView.ImgManipulator.SaveRoomConfiguration(openDlg.FileName);
+                    imageView.ImgManipulator.SaveRoomConfiguration(saveDlg.FileName);
                 }
             }
         }
@@ -597,13 +597,13 @@ namespace melreBex
         {
             if (imageView.ImgManipulator != null)
             {
-                SaveFileDialog openDlg = new SaveFileDialog();
-                openDlg.FileName = "";
-                openDlg.Filter = "Six Point File (*.six)|*.six|All files (*.*)|*.*";
-                DialogResult result = openDlg.ShowDialog(this);
+                SaveFileDialog saveDlg = new SaveFileDialog();
+                saveDlg.FileName = "";
+                saveDlg.Filter = "Six Point File (*.six)|*.six|All files (*.*)|*.*";
+                DialogResult result = saveDlg.ShowDialog(this);
                 if (result == DialogResult.OK)
                 {
-                    imageView.ImgManipulator.SaveHexagons(openDlg.FileName);
+                    imageView.ImgManipulator.SaveHexagons(saveDlg.FileName);
                 }
             }
         }
@@ -856,13 +856,13 @@ namespace melreBex
         {
             if (imageView.ImgManipulator != null)
             {
-                SaveFileDialog openDlg = new SaveFileDialog();
-                openDlg.FileName = "";
-                openDlg.Filter = "ArcBall Transformation File (*.cam)|*.cam|All files (*.*)|*.*";
-                DialogResult result = openDlg.ShowDialog(this);
+                SaveFileDialog saveDlg = new SaveFileDialog();
+                saveDlg.FileName = "";
+                saveDlg.Filter = "ArcBall Transformation File (*.cam)|*.cam|All files (*.*)|*.*";
+                DialogResult result = saveDlg.ShowDialog(this);
                 if (result == DialogResult.OK)
                 {
-                    imageView.SaveTransformation(openDlg.FileName);
+                    imageView.SaveTransformation(saveDlg.FileName);
                 }
             }
         }

@@ -89,9 +89,9 @@ namespace melreBex
             {
                 //find closest point on the shape
                 int idx;
-                double mydst;
-                Shape2D.Point2PolyBoundaryDist(pt.pos, shape, out idx, out mydst);
-                lambda[k] = mydst;
+                double mylambda;
+                Shape2D.Point2PolyBoundaryDist(pt.pos, shape, out idx, out mylambda);
+                lambda[k] = mylambda;
                 indices[k] = idx;
 
                 if (lambda[k] > 1.0)
@@ -140,8 +140,8 @@ namespace melreBex
 
             alglib.minlmstate lmstate;
             alglib.minlmreport rep;
-            double errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error before: " + errorBeforeFitting, true);
+            double fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error before: " + fittingError, true);
 
             alglib.minlmcreatevj(multivariate, x, out lmstate);
             alglib.minlmsetcond(lmstate, epsx, epsf, epsg, maxits);
@@ -153,8 +153,8 @@ namespace melreBex
             alglib.minlmoptimize(lmstate, funcobj, jacobiobj, null, null);
             alglib.minlmresults(lmstate, out x, out rep);
 
-            errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error after: " + errorBeforeFitting, true);
+            fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error after: " + fittingError, true);
 
             #region FITTING ITERATIONS
             int fiter = 0;
@@ -173,8 +173,8 @@ namespace melreBex
             while (++fiter < 50);
             #endregion
 
-            errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error final: " + errorBeforeFitting, true);
+            fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error final: " + fittingError, true);
 
             //don't forget to write back
             int k = 0;

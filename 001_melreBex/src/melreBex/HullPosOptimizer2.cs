@@ -114,9 +114,9 @@ namespace melreBex
             {
                 //find closest point on the shape
                 int idx;
-                double mydst;
-                Shape2D.Point2PolyBoundaryDist2(pt.pos, hull, out idx, out mydst);
-                lambda[index] = mydst;
+                double mylambda;
+                Shape2D.Point2PolyBoundaryDist2(pt.pos, hull, out idx, out mylambda);
+                lambda[index] = mylambda;
                 indices[index] = idx;
 
                 if (lambda[index] > 1.0)
@@ -184,8 +184,8 @@ namespace melreBex
 
             alglib.minlmstate lmstate;
             alglib.minlmreport rep;
-            double errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error before: " + errorBeforeFitting, true);
+            double fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error before: " + fittingError, true);
 
             alglib.minlmcreatev(multivariate, x, 0.0001, out lmstate);
             alglib.minlmsetcond(lmstate, epsx, epsf, epsg, maxits);
@@ -195,8 +195,8 @@ namespace melreBex
             alglib.minlmoptimize(lmstate, funcobj, null, null);
             alglib.minlmresults(lmstate, out x, out rep);
 
-            errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error after: " + errorBeforeFitting, true);
+            fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error after: " + fittingError, true);
 
             #region FITTING ITERATIONS
             int fiter = 0;
@@ -215,8 +215,8 @@ namespace melreBex
             while (++fiter < 50);
             #endregion
 
-            errorBeforeFitting = ComputeError(x);
-            Program.OutputText("non-linear polygon fitting error final: " + errorBeforeFitting, true);
+            fittingError = ComputeError(x);
+            Program.OutputText("non-linear polygon fitting error final: " + fittingError, true);
             Program.OutputText("iterations: " + fiter, true);
 
             //don't forget to write back

@@ -189,17 +189,17 @@ namespace melreBex
 			Vector3d draggingacross = new Vector3d();
 
 			bool rotating = false;
-			int facecenter = 0;
+			int newface = 0;
 			if( prevface != -1 && selectedlinesegment == null && !Shape2D.PointInPoly(mousepos, plg)) 
 			{
-				while( facecenter < 5)
+				while( newface < 5)
 				{
-					if( facecenter != prevface && Shape2D.PointInPoly(mousepos, roomlayout.box.polygons[facecenter]))
+					if( newface != prevface && Shape2D.PointInPoly(mousepos, roomlayout.box.polygons[newface]))
 						break;
-					facecenter ++;
+					newface ++;
 				}
-				facecenter = facecenter < 5 ? facecenter : selectedproxy.attachindex;
-				draggingacross = ProjectScreenPoint2RoomFace(mousepos, facecenter);
+				newface = newface < 5 ? newface : selectedproxy.attachindex;
+				draggingacross = ProjectScreenPoint2RoomFace(mousepos, newface);
 				this.draggingpos = selectedproxy.center.oldpos;
 				rotating = true;
 			}
@@ -214,11 +214,11 @@ namespace melreBex
 			if( rotating)
 			{
 				Vector3d u = roomlayout.box.polygons[prevface].normal;
-				Vector3d v = roomlayout.box.polygons[facecenter].normal;
+				Vector3d v = roomlayout.box.polygons[newface].normal;
 				Vector3d axis = u.Cross(v);
 				Matrix4d rotateface = Matrix4d.RotationMatrix(axis, 0, 1);
 				translate = translate*rotateface;
-				selectedproxy.attachindex = facecenter;
+				selectedproxy.attachindex = newface;
 			}
 			else
 				selectedproxy.attachindex = selectedproxy.prevattachindex;

@@ -505,8 +505,8 @@ namespace melreBex
                     GetActualGLPoint(ref mousepos);
                     var vec = mousepos - selectedpoint.pos;
                     var vec2 = (vp2d[2] - selectedpoint.pos).Normalize();
-                    var dist = vec.Dot(vec2) * vec2;
-                    mousepos = selectedpoint.pos + dist;
+                    var offset = vec.Dot(vec2) * vec2;
+                    mousepos = selectedpoint.pos + offset;
 
                     usersketchingsegment = new LineSegment(selectedpoint, new Point2(mousepos));
 
@@ -848,8 +848,8 @@ namespace melreBex
         public void AlignVanishingIndex()
         {
             int inedx = 2;
-            int count0 = 0;
-            int count1 = 1;
+            int lefttopindex = 0;
+            int righttopindex = 1;
 
             Vector2d v0 = vp2d[0];
             Vector2d v1 = vp2d[1];
@@ -858,28 +858,28 @@ namespace melreBex
             Vector2d lefttop, righttop, bottom;
             if ((v0.x - v1.x) * (v0.x - v2.x) < 0 && (v0.y - v1.y) * (v0.y - v2.y) > 0)
             {
-                inedx = 0; count0 = 1; count1 = 2; bottom = v0; lefttop = v1; righttop = v2;
+                inedx = 0; lefttopindex = 1; righttopindex = 2; bottom = v0; lefttop = v1; righttop = v2;
             }
             else if ((v1.x - v0.x) * (v1.x - v2.x) < 0 && (v1.y - v0.y) * (v1.y - v2.y) > 0)
             {
-                inedx = 1; count0 = 0; count1 = 2; bottom = v1; lefttop = v0; righttop = v2;
+                inedx = 1; lefttopindex = 0; righttopindex = 2; bottom = v1; lefttop = v0; righttop = v2;
             }
             else
             {
-                inedx = 2; count0 = 0; count1 = 1; bottom = v2; lefttop = v0; righttop = v1;
+                inedx = 2; lefttopindex = 0; righttopindex = 1; bottom = v2; lefttop = v0; righttop = v1;
             }
 
             int ic; Vector2d vc;
             if ((bottom.y - lefttop.y) * (righttop.x - lefttop.x) > 0)
             {
-                ic = count0; count0 = count1; count1 = ic;           //swap
+                ic = lefttopindex; lefttopindex = righttopindex; righttopindex = ic;           //swap
                 vc = lefttop; lefttop = righttop; righttop = vc;     //swap
             }
 
             vp2d[0] = lefttop; vp2d[1] = righttop; vp2d[2] = bottom;
             List<LineSegment>[] tempvecs = new List<LineSegment>[3];
-            tempvecs[0] = vanishinglinesclusters[count0];
-            tempvecs[1] = vanishinglinesclusters[count1];
+            tempvecs[0] = vanishinglinesclusters[lefttopindex];
+            tempvecs[1] = vanishinglinesclusters[righttopindex];
             tempvecs[2] = vanishinglinesclusters[inedx];
             vanishinglinesclusters = tempvecs;
         }

@@ -1092,8 +1092,8 @@ namespace melreBex
 		{
 			if (Math.Abs(p.normal.Dot(q.normal)) < cos5) return false;
 			Vector3d v1 = p.center.pos - q.center.pos;
-			double angle = v1.Normalize().Dot(p.normal);
-			return Math.Abs(angle) > cos5;
+			double cosangle = v1.Normalize().Dot(p.normal);
+			return Math.Abs(cosangle) > cos5;
 		}
 
 		private bool IsParallel(Polygon p, Polygon q)
@@ -1139,13 +1139,13 @@ namespace melreBex
 
 		private double FindDistance(Polygon p, List<Polygon> polys)
 		{
-			double maxdistance = double.MaxValue;
+			double mindistance = double.MaxValue;
 			double dist;
 			foreach (Polygon plg in polys) {
 				dist = (plg.center.pos - p.center.pos).Length();
-				if (dist < maxdistance) maxdistance = dist;
+				if (dist < mindistance) mindistance = dist;
 			}
-			return maxdistance;
+			return mindistance;
 		}
 
 		private double FindDistance(PolyProxy p, PolyProxy q)

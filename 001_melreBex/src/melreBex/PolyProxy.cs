@@ -301,14 +301,14 @@ namespace melreBex
             Vector3d heightvec = top.points3[0].pos - bot.points3[0].pos;//height vector
             double height = heightvec.Length();
 
-            int topptnum = bot.points3.Count;
-            Vector3d topcent = bot.points3[0].pos;
+            int botptnum = bot.points3.Count;
+            Vector3d p0 = bot.points3[0].pos;
             double sum = 0;
-            for (int i = 1; i < topptnum - 1; i++)
+            for (int i = 1; i < botptnum - 1; i++)
             {
                 Vector3d p1 = bot.points3[i].pos;
                 Vector3d p2 = bot.points3[i + 1].pos;
-                sum += (p1 - topcent).Cross(p2 - topcent).Length() / 2;
+                sum += (p1 - p0).Cross(p2 - p0).Length() / 2;
             }
             volume = sum * height;
         }
@@ -651,10 +651,10 @@ namespace melreBex
             {
                 layers[i] = new List<List<PolyProxy>>();
             }
-            Vector3d[] objaxes = new Vector3d[inobjects.Count];
-            for (int i = 0; i < objaxes.Length; i++)
+            Vector3d[] objlocalcenters = new Vector3d[inobjects.Count];
+            for (int i = 0; i < objlocalcenters.Length; i++)
             {
-                objaxes[i] = frame.GetPointLocalCoord(inobjects[i].center.pos);
+                objlocalcenters[i] = frame.GetPointLocalCoord(inobjects[i].center.pos);
             }
 
             double minx = double.MaxValue, miny = double.MaxValue, minz = double.MaxValue;
@@ -664,7 +664,7 @@ namespace melreBex
             Vector3d cp3 = new Vector3d();
             foreach (PolyProxy px in inobjects)
             {
-                Vector3d pos = objaxes[id];
+                Vector3d pos = objlocalcenters[id];
                 if (minx >= pos.x)
                 {
                     minx = pos.x;
@@ -690,7 +690,7 @@ namespace melreBex
                     List<PolyProxy> lay = new List<PolyProxy>();
                     int k = 0;
                     con = false;
-                    foreach (Vector3d pos in objaxes)
+                    foreach (Vector3d pos in objlocalcenters)
                     {
                         if (Math.Abs(pos[i] - v) < (baselengths[i] / 2))
                         {

@@ -69,7 +69,7 @@ namespace melreBex {
             this.V = box.points[6];
             this.W = box.points[3];
             this.R = box.points[7];
-            MyGeometry.Vector3d O3d = new MyGeometry.Vector3d(V.pos, 1);
+            MyGeometry.Vector3d V3d = new MyGeometry.Vector3d(V.pos, 1);
             MyGeometry.Vector3d Z3d = new MyGeometry.Vector3d(Z.pos, 1);
             MyGeometry.Vector3d Y3d = new MyGeometry.Vector3d(Y.pos, 1);
 
@@ -86,7 +86,7 @@ namespace melreBex {
             MyGeometry.Vector3d V3gr = new MyGeometry.Vector3d(V.pos, 1);
             MyGeometry.Vector3d U3r = new MyGeometry.Vector3d(U.pos, 1);
 
-            vp3[1] = Y3d.Cross(O3r).Cross(O3d.Cross(Z3d));
+            vp3[1] = Y3d.Cross(O3r).Cross(V3d.Cross(Z3d));
             vp3[1].HomogenousNormalize();
             vp3[0] = X3d.Cross(O3gr).Cross(U3d.Cross(Z3d));
             vp3[0].HomogenousNormalize();

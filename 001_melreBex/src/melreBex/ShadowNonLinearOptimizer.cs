@@ -123,11 +123,11 @@ namespace melreBex
                 int maxits = 0;
                 // Number of residuals, two per object, which minlmcreatevj needs to size the
                 // problem.
-                int i = 2 * h.Length;
+                int numvectors = 2 * h.Length;
 
                 // The "vj" variant has the solver call function1_fvec for residual values and
                 // function1_jac for the Jacobian.
-                alglib.minlmcreatevj(i, xarr, out state);
+                alglib.minlmcreatevj(numvectors, xarr, out state);
                 alglib.minlmsetcond(state, epsx, diffstep, 0, maxits);
                 alglib.minlmoptimize(state,
                                      function1_fvec,
@@ -140,7 +140,7 @@ namespace melreBex
                 alglib.minlmresults(state, out xarr, out rep);
 
                 double[] ans = (double[])xarr.Clone();
-                double[] fin = new double[i];
+                double[] fin = new double[numvectors];
 
                 // Evaluates the residuals at the solution so that results from different starting
                 // points can be compared by their sum of squares.
