@@ -59,10 +59,10 @@ namespace IsolineSegmentation
             {
                 return;
             }
-            int num = this.mesh.VertexCount;
+            int vertexCount = this.mesh.VertexCount;
             Vector3d vmax = new Vector3d(double.MinValue, double.MinValue, double.MinValue);
             Vector3d vmin = new Vector3d(double.MaxValue, double.MaxValue, double.MaxValue);
-            for (int i = 0, ii = 0; i < num; i++, ii += 3)
+            for (int i = 0, ii = 0; i < vertexCount; i++, ii += 3)
             {
                 var v = new Vector3d(this.mesh.VertexPos, ii);
                 vmax = Vector3d.Max(vmax, v);

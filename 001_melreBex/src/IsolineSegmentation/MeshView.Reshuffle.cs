@@ -566,10 +566,10 @@ namespace IsolineSegmentation
             }
 
             double cosValue = n.Dot(z);
-            double sinValue = Math.Acos(cosValue);
+            double angle = Math.Acos(cosValue);
             Vector3d axis = n.Cross(z);
 
-            Matrix4d T = Matrix4d.RotationMatrix(axis, sinValue);
+            Matrix4d T = Matrix4d.RotationMatrix(axis, angle);
 
             meshRecord.Mesh.Transform(T);
 
@@ -579,11 +579,11 @@ namespace IsolineSegmentation
         public void Test()
         {
             int n = 3;
-            int[] array = new int[n];
+            int[] perm = new int[n];
             int[] max_nums = new int[] { 3, 3, 3 };
             List<int[]> allposs = new List<int[]>();
 
-            Perms(array, max_nums, n, 0, allposs);
+            Perms(perm, max_nums, n, 0, allposs);
 
             foreach (int[] indexes in allposs)
             {
@@ -788,11 +788,11 @@ namespace IsolineSegmentation
                     case "e":
                         int n_indexInFile = int.Parse(words[1]);
                         int n2_indexInFile = int.Parse(words[2]);
-                        bool weight = bool.Parse(words[4]);
+                        bool directional = bool.Parse(words[4]);
                         ComponentGraphEdge e = new ComponentGraphEdge(
                             g.nodes[n_indexInFile],
                             g.nodes[n2_indexInFile],
-                            weight);
+                            directional);
                         switch (words[3])
                         {
                             case "Contact":
@@ -971,14 +971,14 @@ namespace IsolineSegmentation
                         else
                         {
                             Vector3d s1 = (underpoly.points3[1].pos - underpoly.points3[0].pos);
-                            double diff1 = s1.Length();
+                            double length1 = s1.Length();
                             s1 = underpoly.points3[2].pos - underpoly.points3[1].pos;
-                            double area1 = diff1 * s1.Length();
+                            double area1 = length1 * s1.Length();
 
                             Vector3d s2 = (toppoly.points3[1].pos - toppoly.points3[0].pos);
-                            double diff2 = s2.Length();
+                            double length2 = s2.Length();
                             s2 = toppoly.points3[2].pos - toppoly.points3[1].pos;
-                            double area2 = diff2 * s2.Length();
+                            double area2 = length2 * s2.Length();
 
                             if (area1 < area2)
                             {

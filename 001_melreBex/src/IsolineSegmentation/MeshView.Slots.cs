@@ -349,9 +349,9 @@ namespace IsolineSegmentation
 			}
 			
 			//symmetry
-			foreach (ComponentGraph component in spatialgraphs)
+			foreach (ComponentGraph graph in spatialgraphs)
             {
-                foreach (ComponentGraphNode node in component.nodes)
+                foreach (ComponentGraphNode node in graph.nodes)
                 {
                 	if(node.symmetry!=null)
                 	{
@@ -836,14 +836,14 @@ namespace IsolineSegmentation
         			index2 +=3;
         		}
 				
-				int components = component.vertexPos.Length/3;
+				int vertexCount = component.vertexPos.Length/3;
 				Vector3d center = component.boundingBox.center.pos;
 				int componentvindex=0;
 				int componentfindex=0;
 				//shift a copy, so the component itself stays in place
 				double[] vertexPos = (double[])component.vertexPos.Clone();
 				
-				for(int j=0;j<components;j++)
+				for(int j=0;j<vertexCount;j++)
 				{
 					vertexPos[componentfindex] -= (center.x);
 					vertexPos[componentfindex+1] -= (center.y);
@@ -853,7 +853,7 @@ namespace IsolineSegmentation
 
 				int findex = component.faceIndex.Length;
 				
-				for(int j=0;j<components;j++)
+				for(int j=0;j<vertexCount;j++)
 				{
 					s.Write("v ");
 					s.Write(vertexPos[componentvindex]+" ");

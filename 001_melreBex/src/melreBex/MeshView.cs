@@ -107,14 +107,14 @@ namespace melreBex
         private void BuildFont(System.Windows.Forms.PaintEventArgs pe)
         {
             IntPtr hDC = pe.Graphics.GetHdc();
-            IntPtr hFont = IntPtr.Zero;
+            IntPtr oldFont = IntPtr.Zero;
             Font f = new Font("Arial", 10, FontStyle.Bold, GraphicsUnit.Point, ((System.Byte)(0)));
             fontBase = (uint)Gl.glGenLists(128);
-            IntPtr hf = f.ToHfont();
-            hFont = MeshView.SelectObject(hDC, hf);
+            IntPtr newFont = f.ToHfont();
+            oldFont = MeshView.SelectObject(hDC, newFont);
             bool success = MeshView.wglUseFontBitmaps(hDC, 0, 128, fontBase);
-            MeshView.SelectObject(hDC, hFont);
-            MeshView.DeleteObject(hf);
+            MeshView.SelectObject(hDC, oldFont);
+            MeshView.DeleteObject(newFont);
             f.Dispose();
             pe.Graphics.ReleaseHdc(hDC);
             if (!success)
@@ -1312,8 +1312,8 @@ namespace melreBex
         private void SelectVertexByRect()
         {
             MyGeometry.Vector2d min = MyGeometry.Vector2d.Min(mouseDownPosition, currMousePosition);
-            MyGeometry.Vector2d orig = MyGeometry.Vector2d.Max(mouseDownPosition, currMousePosition) - min;
-            System.Drawing.Rectangle selectRect = new System.Drawing.Rectangle((int)min.x, (int)min.y, (int)orig.x, (int)orig.y);
+            MyGeometry.Vector2d size = MyGeometry.Vector2d.Max(mouseDownPosition, currMousePosition) - min;
+            System.Drawing.Rectangle selectRect = new System.Drawing.Rectangle((int)min.x, (int)min.y, (int)size.x, (int)size.y);
             System.Drawing.Rectangle screenRect = new System.Drawing.Rectangle(0, 0, this.Width, this.Height);
             OpenGLProjector projector = new OpenGLProjector();
             MyGeometry.Mesh mesh = this.meshRecord.Mesh;
@@ -1513,13 +1513,13 @@ namespace melreBex
         /// (i = 5) fills row 1, column 1. A missing or malformed line makes Double.Parse throw,
         /// leaving currTransformation partly filled. No repaint is requested here.
         /// </summary>
-        public void LoadTransformationMatrix(System.IO.StreamReader sw)
+        public void LoadTransformationMatrix(System.IO.StreamReader sr)
         {
             currTransformation = new MyGeometry.Matrix4d();
 
             for (int i = 0; i < 16; ++i)
             {
-                string s = sw.ReadLine();
+                string s = sr.ReadLine();
                              
                 int row = i / 4; // 0 1 2 3
                 int col = i % 4;
