@@ -1124,7 +1124,7 @@ namespace IsolineSegmentation
 
 			fixed (double* pvertexpos = mesh.VertexPos) {
 				Gl.glVertexPointer(3, Gl.GL_DOUBLE, 0,
-					new IntPtr((void*)pvertexpos));
+					new IntPtr(pvertexpos));
 				Gl.glDrawArrays(Gl.GL_POINTS, 0, mesh.VertexCount);
 			}
 			Gl.glDisableClientState(Gl.GL_VERTEX_ARRAY);
@@ -1150,10 +1150,10 @@ namespace IsolineSegmentation
 			fixed (double* pvertexpos = m.VertexPos) {
 				fixed (int* pfaceindex = m.FaceIndex) {
 					Gl.glVertexPointer(3, Gl.GL_DOUBLE, 0,
-						new IntPtr((void*)pvertexpos));
+						new IntPtr(pvertexpos));
 
 					Gl.glDrawElements(Gl.GL_TRIANGLES, m.FaceCount * 3, Gl.GL_UNSIGNED_INT,
-						new IntPtr((void*)pfaceindex));
+						new IntPtr(pfaceindex));
 				}
 			}
 			Gl.glDisableClientState(Gl.GL_VERTEX_ARRAY);
@@ -1192,11 +1192,11 @@ namespace IsolineSegmentation
 
 						while (faceIndex < mesh.FaceCount) {
 							
-							Gl.glNormal3dv(new IntPtr((void*)(pfacenormal + faceNormalOffset)));
+							Gl.glNormal3dv(new IntPtr(pfacenormal + faceNormalOffset));
 
-							Gl.glVertex3dv(new IntPtr((void*)(pvertexpos + pfaceindex[faceNormalOffset] * 3)));
-							Gl.glVertex3dv(new IntPtr((void*)(pvertexpos + pfaceindex[faceNormalOffset + 1] * 3)));
-							Gl.glVertex3dv(new IntPtr((void*)(pvertexpos + pfaceindex[faceNormalOffset + 2] * 3)));
+							Gl.glVertex3dv(new IntPtr(pvertexpos + pfaceindex[faceNormalOffset] * 3));
+							Gl.glVertex3dv(new IntPtr(pvertexpos + pfaceindex[faceNormalOffset + 1] * 3));
+							Gl.glVertex3dv(new IntPtr(pvertexpos + pfaceindex[faceNormalOffset + 2] * 3));
 
 							faceIndex++;
 

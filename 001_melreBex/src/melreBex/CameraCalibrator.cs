@@ -205,7 +205,7 @@ namespace melreBex
 				if (chk [1]) {
 					temp = new Vector3d(vy, 0);
 					v2 = temp.Normalize ();
-					v2 = v2 * (double)-Math.Sign (v2.y);
+					v2 = v2 * -Math.Sign (v2.y);
 				}
 				if (chk [2]) {
 					temp = new Vector3d(vz, 0);
@@ -521,7 +521,7 @@ namespace melreBex
 			Vector3d[] result = new Vector3d[points.Length];
 			for (int i=0; i<points.Length; i++) {
 				Point pt = points [i];
-				result [i] = ComputePointGround3dPos(new Vector2d((double)pt.X, (double)pt.Y));
+				result [i] = ComputePointGround3dPos(new Vector2d(pt.X, pt.Y));
 			}
 			return result;
 		}
@@ -856,7 +856,7 @@ namespace melreBex
 			CvInvoke.cvEigenVV (M.Ptr, _eigenVectors.Ptr, _eigenValues.Ptr, 1e-30, 0, 0);
 			for (int m = 0; m < 3; m++)
 				for (int n = 0; n < 4; n++)
-					retmat [m, n] = (double)_eigenVectors [11, (m * 4 + n)];
+					retmat [m, n] = _eigenVectors [11, (m * 4 + n)];
 			return retmat;
 		}
 

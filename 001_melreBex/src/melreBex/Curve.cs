@@ -226,7 +226,7 @@ namespace melreBex
                 // edge midpoint, 8 points in all. The total is 4 * segSide, so slices that are not
                 // a multiple of 4 lose points, and slices below 4 give no points or handles at
                 // all.
-                double step = 1.0 / (double)segSide;
+                double step = 1.0 / segSide;
                 for(int j = 0; j < segSide; j++)
                 {
                     double k = j * step;

@@ -248,10 +248,10 @@ namespace melreBex{
 					}
 				}
 				if(onsameside){
-					int adding=(int)System.Math.Sign(sum);
+					int adding=System.Math.Sign(sum);
 					if(!idx.Contains(adding)){
 						lt.Add(poly[i]);
-						idx.Add((int)(adding));
+						idx.Add(adding);
 					}
 				}
 			}

@@ -525,7 +525,7 @@ namespace melreBex
                 var bbox = GetBoundingBoxCenterAndScale(proxies);
                 sumsize += bbox[1];
             }
-            objavgsize = sumsize/(double)proxygroups.Count;
+            objavgsize = sumsize/proxygroups.Count;
         }
 
         /// <summary>

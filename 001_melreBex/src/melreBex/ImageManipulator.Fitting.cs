@@ -585,7 +585,7 @@ namespace melreBex
                     double checkradius = -1;
                     foreach (Hull acluder in alignedhulls)
                     {
-                        if (acluder == atarget || !Shape2D.PointInPoly(sp.pos, (Shape2D)acluder)) continue;
+                        if (acluder == atarget || !Shape2D.PointInPoly(sp.pos, acluder)) continue;
                         if (checkradius < acluder.radius2)
                         {
                             checkradius = acluder.radius2;

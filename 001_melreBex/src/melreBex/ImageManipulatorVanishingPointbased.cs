@@ -107,7 +107,7 @@ namespace melreBex
             using (Image<Gray, byte> canny = new Image<Gray, byte>(imggray.Size))
             using (MemStorage storage = new MemStorage())
             {
-                CvInvoke.cvCanny((IntPtr)imggray, (IntPtr)canny, 80, 200, 3/*aperture*/);
+                CvInvoke.cvCanny(imggray, canny, 80, 200, 3/*aperture*/);
                 LineSegment2D[] lines = canny.HoughLinesBinary(
                    1, //Distance resolution in pixel-related units
                    Math.PI / 180.0, //Angle resolution measured in radians.

@@ -100,7 +100,7 @@ namespace melreBex
         {
             IntPtr hdc = pe.Graphics.GetHdc();
             IntPtr hOldFont = IntPtr.Zero;
-            Font font = new Font("Arial", 10f, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            Font font = new Font("Arial", 10f, FontStyle.Bold, GraphicsUnit.Point, 0);
             fontBase = (uint)Gl.glGenLists(128);
             IntPtr hFont = font.ToHfont();
             hOldFont = SelectObject(hdc, hFont);

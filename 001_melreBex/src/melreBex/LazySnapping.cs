@@ -132,7 +132,7 @@ namespace melreBex
 
                 }
             }
-            var copy = image.Copy() as Image<Bgr, byte>;
+            var copy = image.Copy();
             var original = copy.Convert<Bgr, double>();
             var blank = image.CopyBlank();
             var factors = blank.Convert<Bgr, double>();

@@ -197,7 +197,7 @@ namespace melreBex
             for (int lpid = 0; lpid < lps.Length; lpid++)
             {
                 List<Vector3d> optimizationprocess = new List<Vector3d>();
-                Vector3d initlightpos = (Vector3d)lps[lpid];
+                Vector3d initlightpos = lps[lpid];
                 double[] xarr = new double[] { initlightpos.x, initlightpos.y, initlightpos.z };
                 double epsg = 0.0000000001;
                 double epsf = 0;

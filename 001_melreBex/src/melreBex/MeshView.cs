@@ -108,7 +108,7 @@ namespace melreBex
         {
             IntPtr hDC = pe.Graphics.GetHdc();
             IntPtr oldFont = IntPtr.Zero;
-            Font f = new Font("Arial", 10, FontStyle.Bold, GraphicsUnit.Point, ((System.Byte)(0)));
+            Font f = new Font("Arial", 10, FontStyle.Bold, GraphicsUnit.Point, 0);
             fontBase = (uint)Gl.glGenLists(128);
             IntPtr newFont = f.ToHfont();
             oldFont = MeshView.SelectObject(hDC, newFont);
@@ -787,7 +787,7 @@ namespace melreBex
             // Without a mesh, only a clear to the system control colour is shown.
             if (this.meshRecord == null || this.meshRecord.Mesh == null)
             {
-                Gl.glClearColor((float)c.R / 255.0f, (float)c.G / 255.0f, (float)c.B / 255.0f, 0);
+                Gl.glClearColor(c.R / 255.0f, c.G / 255.0f, c.B / 255.0f, 0);
                 Gl.glClear(Gl.GL_DEPTH_BUFFER_BIT | Gl.GL_COLOR_BUFFER_BIT);
                 SwapBuffers();
                 return;
@@ -800,8 +800,8 @@ namespace melreBex
 
 
             Color bgColor = meshRecord.BackgroundColor;
-            Gl.glClearColor((float)bgColor.R / 255.0f, (float)meshRecord.BackgroundColor.G / 255.0f,
-                (float)meshRecord.BackgroundColor.B / 255.0f, 0);
+            Gl.glClearColor(bgColor.R / 255.0f, meshRecord.BackgroundColor.G / 255.0f,
+                meshRecord.BackgroundColor.B / 255.0f, 0);
             Gl.glClear(Gl.GL_DEPTH_BUFFER_BIT | Gl.GL_COLOR_BUFFER_BIT);
             Gl.glMatrixMode(Gl.GL_MODELVIEW);
             // In perspective, the transform is pushed on top of the look-at camera and popped
@@ -884,7 +884,7 @@ namespace melreBex
         private void InitOpenGL()
         {
             System.Drawing.Color c = SystemColors.Control;
-            Gl.glClearColor((float)c.R / 255.0f, (float)c.G / 255.0f, (float)c.B / 255.0f, 0);
+            Gl.glClearColor(c.R / 255.0f, c.G / 255.0f, c.B / 255.0f, 0);
             Gl.glShadeModel(Gl.GL_SMOOTH);
             Gl.glClearDepth(1);
             Gl.glEnable(Gl.GL_DEPTH_TEST);
@@ -931,19 +931,19 @@ namespace melreBex
         private void InitMatrix_Ortho()
         {
             System.Drawing.Size s = Size;
-            double width = (double)s.Width;
-            double height = (double)s.Height;
+            double width = s.Width;
+            double height = s.Height;
             Gl.glViewport(0, 0, s.Width, s.Height);
             Gl.glMatrixMode(Gl.GL_PROJECTION);
             Gl.glLoadIdentity();
             if (width > height)
             {
-                double left_right = ((double)width / (double)height) / 2.0;
+                double left_right = (width / height) / 2.0;
                 Gl.glOrtho(-left_right, left_right, -0.5, 0.5, -100.0, 100.0);
             }
             else
             {
-                double top_bottom = ((double)height / width) / 2.0;
+                double top_bottom = (height / width) / 2.0;
                 Gl.glOrtho(-0.5, 0.5, -top_bottom, top_bottom, -100.0, 100.0);
             }
             Gl.glMatrixMode(Gl.GL_MODELVIEW);
@@ -961,8 +961,8 @@ namespace melreBex
                 InitMatrix_Ortho();
                 return;
             }
-            double width = (double)this.Size.Width;
-            double height = (double)this.Size.Height;
+            double width = this.Size.Width;
+            double height = this.Size.Height;
             Gl.glViewport(0, 0, this.Size.Width, this.Size.Height);
             Gl.glMatrixMode(Gl.GL_PROJECTION);
             Gl.glLoadIdentity();
@@ -1103,7 +1103,7 @@ namespace melreBex
         {
             MyGeometry.Mesh mesh = this.meshRecord.Mesh;
             System.Drawing.Color c = System.Drawing.Color.WhiteSmoke;
-            byte a = (byte)60;
+            byte a = 60;
 
             // draw back surface
 

@@ -108,7 +108,7 @@ namespace melreBex
             Point p2 = new Point(0, drawimage.Height -1);
             Point p3 = new Point(drawimage.Width -1, drawimage.Height -1);
             Point p4 = new Point(drawimage.Width -1, 0);
-            brushcircle.Radius = (float)strokewidth;
+            brushcircle.Radius = strokewidth;
         }
 
         //Export and save the lined image

@@ -49,14 +49,14 @@ namespace melreBex
             Vector2d centeroid = new Vector2d();
             foreach (Point2 p in points)
                 centeroid += p.pos;
-            center2 = centeroid / (double)points.Count;
+            center2 = centeroid / points.Count;
         }
         public void ComputeRadius()
         {
             Vector2d centeroid = new Vector2d();
             foreach (Point2 p in points)
                 centeroid += p.pos;
-            center2 = centeroid / (double)points.Count;
+            center2 = centeroid / points.Count;
 
             double dist = 0.0;
             foreach (Point2 p in points)
@@ -321,7 +321,7 @@ namespace melreBex
             Vector3d centeroid = new Vector3d();
             foreach (Point3 p3 in points3)
                 centeroid += p3.pos;
-            centeroid = centeroid / (double)points3.Count;
+            centeroid = centeroid / points3.Count;
             if (center == null)
                 center = new Point3(centeroid);
             else
