@@ -222,16 +222,16 @@ namespace melreBex{
 		
 		public Vector2d[] FindTangentPoints(Vector2d pt, Vector2d[] poly){
 			List<Vector2d> lt=new List<Vector2d>();
-			List<int> idx=new List<int>();
+			List<int> sides=new List<int>();
 			int n=poly.Length;
 			for(int i=0;i<n;i++){
 				Vector3d lsg=(new Vector3d(poly[i],1)).Cross(new Vector3d(pt,1));
-				Vector2d rect=lsg.ToVector2d();
+				Vector2d normal=lsg.ToVector2d();
 				bool onsameside=true;
 				double v=0;
 				for(int j=0;j<n;j++){
 					if(j!=i){
-						v=poly[j].Dot(rect)+lsg.z;
+						v=poly[j].Dot(normal)+lsg.z;
 						break;
 					}
 				}
@@ -239,7 +239,7 @@ namespace melreBex{
 				double sum=0;
 				for(int j=0;j<n;j++){
 					if(j!=i){
-						double l=poly[j].Dot(rect)+lsg.z;
+						double l=poly[j].Dot(normal)+lsg.z;
 						sum+=l;
 						if(Math.Abs(l)>.00001 && l*v<0){
 							onsameside=false;
@@ -248,10 +248,10 @@ namespace melreBex{
 					}
 				}
 				if(onsameside){
-					int adding=System.Math.Sign(sum);
-					if(!idx.Contains(adding)){
+					int side=System.Math.Sign(sum);
+					if(!sides.Contains(side)){
 						lt.Add(poly[i]);
-						idx.Add(adding);
+						sides.Add(side);
 					}
 				}
 			}

@@ -540,8 +540,8 @@ namespace melreBex
                 return;
             }
             Image<Bgra, byte> faceimg = new Image<Bgra, byte>(filename);
-            uint[] text = new uint[1];
-            CreateGLTxture(faceimg, text);
+            uint[] textid = new uint[1];
+            CreateGLTxture(faceimg, textid);
             faceimg.Dispose();
             foreach (var proxy in selectedproxies)
             {
@@ -550,7 +550,7 @@ namespace melreBex
                 {
                     foreach (var poly in prox.polygons)
                     {
-                        poly.textid = text;
+                        poly.textid = textid;
                     }
                 }
             }

@@ -185,7 +185,7 @@ namespace melreBex
                 System.Drawing.Point[] lps = new System.Drawing.Point[2];
                 Bgr blue = new Bgr(255d, 0d, 0d);
                 Bgr red = new Bgr(0d, 0d, 255d);
-                Bgr beye = new Bgr(0d, 255d, 0d);
+                Bgr green = new Bgr(0d, 255d, 0d);
 
 
                 lps[0] = Vector2Point(u);
@@ -196,7 +196,7 @@ namespace melreBex
                 dbg.DrawPolyline(lps, false, blue, 2);
                 lps[0] = Vector2Point(au);
                 lps[1] = Vector2Point(av);
-                dbg.DrawPolyline(lps, false, beye, 2);
+                dbg.DrawPolyline(lps, false, green, 2);
 
                 ImageViewer viewer = new ImageViewer(dbg, "dominant lines");
                 viewer.Show();
@@ -275,12 +275,12 @@ namespace melreBex
 
                 Bgr white = new Bgr(0d, 0d, 255d);
                 System.Drawing.Point[] lps = new System.Drawing.Point[6];
-                Bgr blue = new Bgr(0d, 0d, 255d);
+                Bgr red = new Bgr(0d, 0d, 255d);
                 for (int i = 0; i < 6; i++)
                 {
                     lps[i] = new System.Drawing.Point((int)corners[i].x, (int)corners[i].y);
                 }
-                dbg.DrawPolyline(lps, true, blue, 2);
+                dbg.DrawPolyline(lps, true, red, 2);
 
                 //vanishing line
                 Bgr magenta = new Bgr(255, 0, 255);
@@ -371,11 +371,11 @@ namespace melreBex
                     Point2 pt1 = pts[j];
                     Point2 pt2 = pts[(j + 1) % jcount];
                     cpts.Add(pt1);
-                    int num = (int)Math.Round((pt2.pos - pt1.pos).Length() / (sampledist));
-                    if (num < 2)
+                    int numsteps = (int)Math.Round((pt2.pos - pt1.pos).Length() / (sampledist));
+                    if (numsteps < 2)
                         continue;
-                    double step = 1.0 / num;
-                    for (int k = 1; k < num; k++)
+                    double step = 1.0 / numsteps;
+                    for (int k = 1; k < numsteps; k++)
                     {
                         double tt = step * k;
                         Vector2d sp = pt2.pos * tt + pt1.pos * (1 - tt);
@@ -570,8 +570,8 @@ namespace melreBex
                 Vector3d ad0 = cameracalibrator.ComputePointGround3dPos(ahull.points[1].pos);
                 Vector3d ad3 = cameracalibrator.ComputePointGround3dPos(ahull.points[3].pos);
                 Vector3d mean = (ad0 + ad3) / 2;
-                Vector3d gltextsize = GLUProject(mean);
-                ahull.depth = gltextsize.z;
+                Vector3d screenpos = GLUProject(mean);
+                ahull.depth = screenpos.z;
             }
             foreach (Hull atarget in alignedhulls)
             {
@@ -621,17 +621,17 @@ namespace melreBex
                             suppportvotes[hh.index]++;
                         }
 
-                        int maxidx = -1;
+                        int maxvotes = -1;
                         Hull resultc = null;
                         for (int i = 0; i < alignedhulls.Count; i++)
                         {
-                            if (maxidx < suppportvotes[i])
+                            if (maxvotes < suppportvotes[i])
                             {
-                                maxidx = suppportvotes[i];
+                                maxvotes = suppportvotes[i];
                                 resultc = alignedhulls[i];
                             }
                         }
-                        if (maxidx > 2)
+                        if (maxvotes > 2)
                         {
                             atarget.attachhost = resultc;
                         }
@@ -891,16 +891,16 @@ namespace melreBex
             }
 
             //use lines(直線+曲線)
-            List<LineSegment> holalines = new List<LineSegment>();
-            holalines.AddRange(proxy.polygons[0].linesegments);
-            holalines.AddRange(proxy.polygons[1].linesegments);
+            List<LineSegment> proxyedges = new List<LineSegment>();
+            proxyedges.AddRange(proxy.polygons[0].linesegments);
+            proxyedges.AddRange(proxy.polygons[1].linesegments);
             int zzidx = 0;
             foreach (Point2 zp in proxy.polygons[0].points)
             {
-                holalines.Add(new LineSegment(zp, proxy.polygons[1].points[zzidx++]));
+                proxyedges.Add(new LineSegment(zp, proxy.polygons[1].points[zzidx++]));
             }
             int exceedcount = 0;
-            foreach (LineSegment dl in holalines)
+            foreach (LineSegment dl in proxyedges)
             {
                 foreach (LineSegment cl in convlines)
                 {
@@ -914,7 +914,7 @@ namespace melreBex
                     }
                 }
             }
-            double incompleterate = (double)exceedcount / holalines.Count;
+            double incompleterate = (double)exceedcount / proxyedges.Count;
 
 
             fittingcost = 1 - ((double)(insidecount) / segcount) +
