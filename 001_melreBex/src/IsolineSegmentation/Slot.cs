@@ -26,8 +26,7 @@ namespace IsolineSegmentation
                 vmax = Vector3d.Max(vmax, v);
                 vmin = Vector3d.Min(vmin, v);
             }
-            var c = (vmin + vmax) / 2;
-            this.center = c;
+            this.center = (vmin + vmax) / 2;
         }
 
         public void CopyCenter()

@@ -347,12 +347,10 @@ namespace melreBex
 			Vector2d VPX, VPY, VPZ;
 
 			var xpt = KR * new Vector3d(1, 0, 0);
-			var VPXt = xpt.HomogenousNormalize();
-			VPX = VPXt.ToVector2d();
+			VPX = xpt.HomogenousNormalize().ToVector2d();
 			
 			var ypt = KR * new Vector3d(0, 1, 0);
-			var VPYt = ypt.HomogenousNormalize();
-			VPY = VPYt.ToVector2d();
+			VPY = ypt.HomogenousNormalize().ToVector2d();
 
 			var zpt = KR * new Vector3d(0, 0, 1);
 			VPZ = zpt.HomogenousNormalize().ToVector2d();
@@ -937,9 +935,7 @@ namespace melreBex
 			Matrix2d mm = new Matrix2d (Va, Vb).Transpose();
 			Vector2d v = new Vector2d(Va.Dot(v1), Vb.Dot(H));
 			var mminv = mm.Inverse();
-			Vector2d x = mminv * v;
-
-			return x;
+			return mminv * v;
 		}
 
 		public static Vector2d ComputeTrianglePendicularFoot(Vector2d v1, Vector2d v2, Vector2d v3)
@@ -950,9 +946,7 @@ namespace melreBex
 			Matrix2d mm = new Matrix2d(Va, Vb).Transpose();
 			Vector2d v = new Vector2d(Va.Dot(v3), Vb.Dot(v1));
 			var mmi = mm.Inverse();
-			Vector2d x = mmi * v;
-
-			return x;
+			return mmi * v;
 		}
 	}
 }

@@ -125,9 +125,7 @@ namespace melreBex
         {
             double[] funcs = new double[multivariate];
             function(x, funcs, null);
-            var error = funcs.Sum((val) => { return val * val; });
-
-            return error;
+            return funcs.Sum((val) => { return val * val; });
         }
         
         public void LMOptimize()

@@ -365,8 +365,7 @@ namespace melreBex{
 							}
 						}
 						if(nf.Count>1){
-							Bgr boundry_=imgboundry[i,j];
-							double scale=boundry_.Blue/255;
+							double scale=imgboundry[i,j].Blue/255;
 						    Vector2d raw=(nf[1]-nf[0]).Normalize();
 						    bbmimage[i,j]=raw*scale;
 						    visited[i,j]=true;
@@ -397,16 +396,14 @@ namespace melreBex{
 				    	int idi=kp0+da4[i];
 				    	int idj=kp1+db4[i];
 				        if(idi>=0&&idi<rows&&idj>=0&&idj<cols){
-				            int id=idi;
-				            int jd=idj;
-				            if(visited[id,jd]){
-				                Vector2d toadd=bbmimage[id,jd];
+				            if(visited[idi,idj]){
+				                Vector2d toadd=bbmimage[idi,idj];
 				                if(bbmimage[kp0,kp1].Dot(toadd)<0) bbmimage[kp0,kp1]-=toadd;
 				                else bbmimage[kp0,kp1]+=toadd;
 				                numadj++;
 				            }
-				            if(!visited[id,jd]){
-				                q.Enqueue(new Point(id,jd));
+				            if(!visited[idi,idj]){
+				                q.Enqueue(new Point(idi,idj));
 				            }
 				        }
 				    }

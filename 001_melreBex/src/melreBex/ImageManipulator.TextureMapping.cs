@@ -967,8 +967,7 @@ L:
             if (currsketchshape != null)
                 currsketchshape.AddPoint(new Point2(p));
 
-            bool b = polygonsuggestingpoint == null ? false : true;
-            usingsuggestions.Add(b);
+            usingsuggestions.Add(polygonsuggestingpoint != null);
         }
 
         public void AddUserShape()

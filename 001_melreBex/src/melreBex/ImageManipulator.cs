@@ -425,8 +425,7 @@ namespace melreBex
 			List<PolyProxy> allboxes = new List<PolyProxy>();
 			allboxes.Add(roombox);
 			allboxes.AddRange(polyproxies);
-			string s = finalized ? "true" : "false";
-			f_room.WriteLine(s);
+			f_room.WriteLine(finalized ? "true" : "false");
 			foreach (PolyProxy pr in allboxes)
 			{
 				int num_p = pr.points.Count;

@@ -367,8 +367,7 @@ namespace melreBex
         public Vector3d ProjectScreenPoint2PolyFace(Vector2d pt, Polygon face)
         {
             if (face.H == null) face.H = ComputePolygonHomography(face);
-            Matrix3d l = face.H;
-            Vector3d vec = l * (new Vector3d(pt, 1));
+            Vector3d vec = face.H * (new Vector3d(pt, 1));
             vec.HomogenousNormalize();
             vec.z = 0;
 
@@ -385,8 +384,7 @@ namespace melreBex
         {
             Polygon face = roomlayout.box.polygons[faceindex];
             if (homoroom[faceindex] == null) homoroom[faceindex] = ComputePolygonHomography(face);
-            Matrix3d l = homoroom[faceindex];
-            Vector3d vec = l * (new Vector3d(pt, 1));
+            Vector3d vec = homoroom[faceindex] * (new Vector3d(pt, 1));
             vec.HomogenousNormalize();
             vec.z = 0;
 

@@ -192,8 +192,7 @@ namespace melreBex
                 double[] elements = new double[16];
                 for (int i = 0; i < 16; i++)
                     elements[i] = double.Parse(tokens[i]);
-                Matrix4d matrix = new Matrix4d(elements);
-                currTransformation = matrix;
+                currTransformation = new Matrix4d(elements);
             }
         }
 

@@ -19,8 +19,7 @@ namespace melreBex
         {
             var tmp = new List<PolyProxy>();
             foreach(var proxy in imgeditor.selectedproxies) {
-                var proxy2 = proxy.Clone() as PolyProxy;
-                tmp.Add(proxy2);
+                tmp.Add(proxy.Clone() as PolyProxy);
             }        
             clipborad = tmp;
             copyfrom = imgeditor;
