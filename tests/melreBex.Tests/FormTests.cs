@@ -10,7 +10,7 @@ using Xunit;
 namespace melreBex.Tests
 {
 	/// <summary>
-	/// The main window's own jobs: tabs, panels, the view tool with the wheel, and the property grid.
+	/// The main window's own features: tabs, panels, the view tool with the wheel, and the property grid.
 	/// </summary>
 	public class FormTests
 	{
